@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+
+namespace AmmoVariants
+{
+    [HarmonyPatch(typeof(Attack), "ProjectileAttackTriggered")]
+    internal static class AttackProjectileTriggerPatch
+    {
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            return Shots.TranspileRelease(instructions);
+        }
+    }
+
+    [HarmonyPatch(typeof(Attack), "FireProjectileBurst")]
+    internal static class AttackFireBurstPatch
+    {
+        private static void Prefix(Attack __instance)
+        {
+            Shots.BeginBurst(__instance);
+        }
+
+        private static void Postfix()
+        {
+            Shots.EndBurst();
+        }
+
+        private static void Finalizer()
+        {
+            Shots.EndBurst();
+        }
+
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            return Shots.TranspileBurst(instructions);
+        }
+    }
+
+    [HarmonyPatch(typeof(Attack), "GetProjectileSpawnPoint")]
+    [HarmonyAfter("example.mods.betterarchery")]
+    [HarmonyPriority(Priority.Last)]
+    internal static class AttackSpawnPointPatch
+    {
+        private static void Postfix(Attack __instance, Vector3 __0, ref Vector3 __1)
+        {
+            Shots.AimEnergy(__instance, __0, ref __1);
+        }
+    }
+
+    [HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
+    [HarmonyAfter("com.example.bowsecondarymultishot")]
+    [HarmonyPriority(Priority.Last)]
+    internal static class ProjectileSetupPatch
+    {
+        private static void Postfix(Projectile __instance, ItemDrop.ItemData ammo, ItemDrop.ItemData item)
+        {
+            Shots.OnSetup(__instance, ammo, item);
+            AmmoBallistaTrail.Attach(__instance, ammo);
+        }
+    }
+
+    [HarmonyPatch(typeof(Projectile), "OnHit", new[] { typeof(Collider), typeof(Vector3), typeof(bool), typeof(Vector3) })]
+    internal static class ProjectileHitPatch
+    {
+        private static bool Prefix(Projectile __instance, Collider collider, Vector3 hitPoint, out bool __state)
+        {
+            __state = Shots.BeforeHit(__instance, collider, hitPoint);
+            return __state;
+        }
+
+        private static void Postfix(Projectile __instance, Collider collider, bool __state)
+        {
+            if (__state) Shots.AfterHit(__instance, collider);
+        }
+    }
+}
