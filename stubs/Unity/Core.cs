@@ -24,7 +24,7 @@ namespace UnityEngine
         public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DestroyImmediate(Object o, bool allow) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
-        protected virtual Object CloneObject() => (Object)MemberwiseClone();
+        protected internal virtual Object CloneObject() => (Object)MemberwiseClone();
         public static T Instantiate<T>(T original) where T : Object => original == null ? null : (T)original.CloneObject();
         public static T Instantiate<T>(T original, Transform parent) where T : Object { var c = Instantiate(original); Parent(c, parent); return c; }
         public static T Instantiate<T>(T original, Transform parent, bool worldStays) where T : Object => Instantiate(original, parent);
@@ -71,7 +71,7 @@ namespace UnityEngine
         public static GameObject Find(string name) => null;
         public void SendMessage(string m) { }
         public bool CompareTag(string t) => tag == t;
-        protected override Object CloneObject()
+        protected internal override Object CloneObject()
         {
             var g = new GameObject(name); g.components.Clear(); g.layer = layer; g.tag = tag; g.active = active;
             var src = transform; 
@@ -89,7 +89,7 @@ namespace UnityEngine
         public Transform transform => go?.transform;
         public string tag { get => go.tag; set => go.tag = value; }
         internal Object CloneShallow() => (Object)MemberwiseClone();
-        protected override Object CloneObject() { var g = (GameObject)go.CloneObject(); return g.components[go.components.IndexOf(this)]; }
+        protected internal override Object CloneObject() { var g = (GameObject)go.CloneObject(); return g.components[go.components.IndexOf(this)]; }
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);
         public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
