@@ -63,6 +63,8 @@ namespace AmmoVariants
         internal static AudioClip PlainsBlastArrow;
         internal static AudioClip PlainsBlastBolt;
         private static AudioClip fuse;
+        private static readonly AudioClip[] YonduSounds = new AudioClip[5];
+        internal static Texture2D YonduAlbedo;
 
         private static AssetBundle bundle;
         internal static Shader TrailShader;
@@ -132,6 +134,10 @@ namespace AmmoVariants
             PlainsBlastArrow = LoadWave("explosive_plains_blast_arrow");
             PlainsBlastBolt = LoadWave("explosive_plains_blast_bolt");
             fuse = LoadWave("explosive_fuse");
+            // Yondu cues: 0 launch, 1 to 3 hunt, 4 return.
+            for (int i = 0; i < YonduSounds.Length; i++) YonduSounds[i] = LoadWave("yondu_whistle_" + i);
+            LoadIcon(YonduFlight.ItemName);
+            YonduAlbedo = Texture("yondu_albedo");
             // The clip count covers all groups: six single clips plus 4+6+3+3+3+3 explosive clips
             // makes 28.
             Plugin.Log.LogInfo("loaded " + Icons.Count + " ammo icons, " +
@@ -144,6 +150,15 @@ namespace AmmoVariants
         /// </summary>
         private static void LoadIcon(string name)
         {
+            Texture2D texture = Texture(name);
+            Sprite icon = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+            icon.name = name;
+            // Add throws on a repeated name, so each icon may be loaded only once.
+            Icons.Add(name, icon);
+        }
+
+        private static Texture2D Texture(string name)
+        {
             Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             // Mono cannot bind the wrapper's extern ref-pointer ImageConversion.LoadImage; load by its plain signature
             MethodInfo decode = Type.GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule", true).GetMethods()
@@ -152,10 +167,7 @@ namespace AmmoVariants
             // throws instead of leaving a blank icon.
             if (!(bool)decode.Invoke(null, new object[] { texture, Bytes(name + ".png"), false })) throw new InvalidOperationException("invalid icon " + name);
             texture.name = name;
-            Sprite icon = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
-            icon.name = name;
-            // Add throws on a repeated name, so each icon may be loaded only once.
-            Icons.Add(name, icon);
+            return texture;
         }
 
         /// <summary>
@@ -296,6 +308,13 @@ namespace AmmoVariants
             if (gameObject == null) return;
             gameObject.transform.position = position;
             if (Plugin.LogCounters.Value) Plugin.Log.LogInfo("ammo firing sound " + clip.name);
+        }
+
+        internal static void PlayYondu(int cue, Vector3 position)
+        {
+            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null || Plugin.FiringSoundVolume.Value <= 0f) return;
+            GameObject gameObject = Sound("AmmoYonduSound", YonduSounds[cue], "sfx_bow_fire");
+            if (gameObject != null) gameObject.transform.position = position;
         }
 
         internal static void PlayFuse(Transform shot)

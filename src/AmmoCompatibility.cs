@@ -43,7 +43,7 @@ namespace AmmoVariants
         private static bool Nocked(ItemDrop.ItemData __0, ref GameObject __result)
         {
             Items.AmmoKind kind = Items.KindOf(__0);
-            if (kind == Items.AmmoKind.Vanilla) return true;
+            if (kind == Items.AmmoKind.None) return true;
             __result = new GameObject("BA_NockedArrow");
             AmmoModels.Visual(__0.m_shared.m_attack.m_attackProjectile, kind == Items.AmmoKind.Scatter, true).transform.SetParent(__result.transform, false);
             return false;
@@ -55,7 +55,7 @@ namespace AmmoVariants
         /// </summary>
         private static bool Recovery(ItemDrop.ItemData ammo, ref bool __result)
         {
-            if (Items.KindOf(ammo) == Items.AmmoKind.Vanilla) return true;
+            if (Items.KindOf(ammo) == Items.AmmoKind.None) return true;
             __result = true;
             return false;
         }

@@ -17,9 +17,14 @@ namespace AmmoVariants
         private Light[] lights;
         [SerializeField]
         private bool[] illuminate;
+        [SerializeField]
+        private bool keepBurning;
         bool started;
         bool stopped;
         Projectile projectile;
+
+        // A stuck explosive keeps its emitters running after the hit.
+        internal void KeepBurningAfterHit() { keepBurning = true; }
 
         internal void Prepare(float scale)
         {
@@ -104,7 +109,7 @@ namespace AmmoVariants
                     Begin();
                 return;
             }
-            if (stopped || projectile == null || !Shots.FlightEnded(projectile))
+            if (stopped || keepBurning || projectile == null || !Shots.FlightEnded(projectile))
                 return;
             stopped = true;
             // Let any trailing end of the particle trail finish near the hit point.

@@ -63,9 +63,9 @@ namespace AmmoVariants
     [HarmonyPatch(typeof(Projectile), "OnHit", new[] { typeof(Collider), typeof(Vector3), typeof(bool), typeof(Vector3) })]
     internal static class ProjectileHitPatch
     {
-        private static bool Prefix(Projectile __instance, Collider collider, Vector3 hitPoint, out bool __state)
+        private static bool Prefix(Projectile __instance, Collider collider, Vector3 hitPoint, bool water, out bool __state)
         {
-            __state = Shots.BeforeHit(__instance, collider, hitPoint);
+            __state = Shots.BeforeHit(__instance, collider, hitPoint, water);
             return __state;
         }
 

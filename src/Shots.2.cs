@@ -13,6 +13,16 @@ internal sealed class ShotState
     internal bool NewHit;
     internal readonly HashSet<Character> Creatures = new HashSet<Character>();
     internal HitData.DamageTypes BaseDamage;
+    internal ExplosiveTier Tier;
+    internal bool Bolt;
+    internal Character Owner;
+    internal ItemDrop.ItemData Ammo;
+    internal HitData.DamageTypes BlastDamage;
+    internal bool Stuck;
+    internal bool Dud;
+    internal bool Exploded;
+    internal float Fuse;
+    internal Vector3 LastPosition;
 }
 
 [HarmonyPatch(typeof(Projectile), "FixedUpdate")]

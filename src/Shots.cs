@@ -359,8 +359,16 @@ namespace AmmoVariants
         static RaycastHit[] Widen(Projectile projectile, Vector3 origin, Vector3 direction, float distance, int mask, RaycastHit[] hits)
         {
             if (!States.TryGetValue(projectile, out var st) || (!st.Pierce && st.Kind != Items.AmmoKind.Energy)) return hits;
+            return Widen(projectile, origin, direction, distance, mask, hits, st.Kind == Items.AmmoKind.Energy);
+        }
+
+        // The energy scan without a stored shot: creature hits of the ray, widened by the energy radius.
+        internal static RaycastHit[] EnergyHits(Projectile projectile, Vector3 origin, Vector3 direction, float distance, int mask) =>
+            Widen(projectile, origin, direction, distance, mask, Array.FindAll(Physics.RaycastAll(origin, direction, distance, mask), hit => CharacterOf(hit.collider) != null), true);
+
+        static RaycastHit[] Widen(Projectile projectile, Vector3 origin, Vector3 direction, float distance, int mask, RaycastHit[] hits, bool energy)
+        {
             Character owner = OwnerRef(projectile);
-            bool energy = st.Kind == Items.AmmoKind.Energy;
             return PiercingCollision.Expand(origin, direction, distance, mask, hits,
                 energy ? Plugin.EnergyEnemyRadius.Value : Plugin.PierceEnemyRadius.Value,
                 collider =>
@@ -603,7 +611,7 @@ namespace AmmoVariants
         /// Finds the Character owning a collider, first among its parents and then on its attached
         /// rigidbody. It returns null for a null collider.
         /// </summary>
-        static Character CharacterOf(Collider collider)
+        internal static Character CharacterOf(Collider collider)
         {
             if (collider == null) return null;
             Character root = collider.GetComponentInParent<Character>();

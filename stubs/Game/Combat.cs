@@ -161,7 +161,7 @@ public class Projectile : MonoBehaviour
     private ItemDrop.ItemData m_weapon;
     private ItemDrop.ItemData m_ammo;
     private Skills.SkillType m_skill;
-    private float m_raiseSkillAmount = 1f;
+    public float m_raiseSkillAmount = 1f;
     private readonly HashSet<Collider> m_hitList = new HashSet<Collider>();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
@@ -241,9 +241,10 @@ public class Aoe : MonoBehaviour
     }
 }
 
+public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, All = 7 }
+
 public class Destructible : MonoBehaviour, IDestructible
 {
-    public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, All = 7 }
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
     public int m_minToolTier;

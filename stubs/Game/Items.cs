@@ -44,7 +44,7 @@ public class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_durabilityDrain = 1f;
-            public bool m_useDurabilityDrain;
+            public float m_useDurabilityDrain;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public EffectList m_triggerEffect = new EffectList();

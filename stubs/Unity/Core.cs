@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine API: plain compile-time substitutes with simple behavior.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 namespace UnityEngine
 {
     public class SerializeField : Attribute { }
@@ -24,14 +25,59 @@ namespace UnityEngine
         public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DestroyImmediate(Object o, bool allow) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
-        protected internal virtual Object CloneObject() => (Object)MemberwiseClone();
-        public static T Instantiate<T>(T original) where T : Object => original == null ? null : (T)original.CloneObject();
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { var c = Instantiate(original); Parent(c, parent); return c; }
+        // Like Unity, a copy is parented first and then its behaviours wake.
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            if (original == null) return null;
+            var map = new Dictionary<Object, Object>();
+            var c = (T)original.CloneInto(map);
+            foreach (var n in map.Values) if (n is Component k) Remap(k, map);
+            var g = (c as GameObject) ?? (c as Component)?.gameObject;
+            if (parent != null) g.transform.SetParent(parent, false);
+            if (g != null && g.activeInHierarchy) GameObject.Wake(g);
+            return c;
+        }
         public static T Instantiate<T>(T original, Transform parent, bool worldStays) where T : Object => Instantiate(original, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { var c = Instantiate(original); var t = (c as GameObject)?.transform ?? (c as Component)?.transform; if (t != null) { t.position = position; t.rotation = rotation; } return c; }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { var c = Instantiate(original, position, rotation); Parent(c, parent); return c; }
-        public static Object Instantiate(Object original) => original == null ? null : original.CloneObject();
-        static void Parent(Object c, Transform parent) { var t = (c as GameObject)?.transform ?? (c as Component)?.transform; t?.SetParent(parent); }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
+        {
+            var c = Instantiate(original, parent);
+            var t = (c as GameObject)?.transform ?? (c as Component)?.transform;
+            if (t != null) { t.position = position; t.rotation = rotation; }
+            return c;
+        }
+        public static Object Instantiate(Object original) => Instantiate<Object>(original);
+        internal virtual Object CloneInto(Dictionary<Object, Object> map) { var c = (Object)MemberwiseClone(); map[this] = c; return c; }
+        // Fields that are plain data (not Unity objects) are copied deeply, as Unity serializes
+        // them; references into the copied hierarchy point at the copies.
+        static void Remap(Component c, Dictionary<Object, Object> map)
+        {
+            var seen = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+            for (var t = c.GetType(); t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(c, Copy(f.GetValue(c), map, seen));
+        }
+        static object Copy(object v, Dictionary<Object, Object> map, Dictionary<object, object> seen)
+        {
+            if (v is Object o) return map.TryGetValue(o, out var n) ? n : o;
+            if (v == null || v is string || v is Delegate || v.GetType().IsPrimitive || v.GetType().IsEnum || v is Type) return v;
+            if (seen.TryGetValue(v, out var done)) return done;
+            if (v is Array a) { var b = (Array)a.Clone(); seen[v] = b; for (var i = 0; i < b.Length; i++) b.SetValue(Copy(a.GetValue(i), map, seen), i); return b; }
+            if (v is System.Collections.IList l && v.GetType().IsGenericType)
+            {
+                var m = (System.Collections.IList)Activator.CreateInstance(v.GetType()); seen[v] = m;
+                foreach (var e in l) m.Add(Copy(e, map, seen));
+                return m;
+            }
+            if (v.GetType().Namespace?.StartsWith("System") == true) return v;
+            var copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(v, null);
+            seen[v] = copy;
+            for (var t = v.GetType(); t != null && t != typeof(object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(copy, Copy(f.GetValue(v), map, seen));
+            return copy;
+        }
         public static T FindObjectOfType<T>() where T : Object => null;
         public static T[] FindObjectsOfType<T>() where T : Object => new T[0];
     }
@@ -46,11 +92,36 @@ namespace UnityEngine
         bool active = true;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool v) => active = v;
+        public void SetActive(bool v)
+        {
+            if (v == active) return;
+            bool was = activeInHierarchy; active = v;
+            if (!was && activeInHierarchy) Wake(this);
+            else if (was && !activeInHierarchy) foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) if (b.enabled) Call(b, "OnDisable");
+        }
+        // Runs Awake once and OnEnable on the behaviours of an object that becomes active.
+        internal static void Wake(GameObject g)
+        {
+            foreach (var b in g.GetComponentsInChildren<MonoBehaviour>()) Start(b);
+        }
+        static void Start(MonoBehaviour b)
+        {
+            if (!b.gameObject.activeInHierarchy || b.destroyed) return;
+            if (!b.awoken) { b.awoken = true; Call(b, "Awake"); }
+            if (b.enabled && !b.destroyed) Call(b, "OnEnable");
+        }
+        static void Call(MonoBehaviour b, string method)
+        {
+            for (var t = b.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                var m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) { try { m.Invoke(b, null); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); } return; }
+            }
+        }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Scene scene => default;
-        public Component AddComponent(Type t) { var c = (Component)Activator.CreateInstance(t); c.go = this; c.name = name; components.Add(c); return c; }
+        public Component AddComponent(Type t) { var c = (Component)Activator.CreateInstance(t); c.go = this; c.name = name; components.Add(c); c.OnAdded(); if (c is MonoBehaviour b) Start(b); return c; }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type t) { foreach (var c in components) if (!c.destroyed && t.IsInstanceOfType(c)) return c; return null; }
@@ -71,17 +142,16 @@ namespace UnityEngine
         public static GameObject Find(string name) => null;
         public void SendMessage(string m) { }
         public bool CompareTag(string t) => tag == t;
-        protected internal override Object CloneObject()
+        internal override Object CloneInto(Dictionary<Object, Object> map)
         {
-            var g = new GameObject(name); g.components.Clear(); g.layer = layer; g.tag = tag; g.active = active;
-            var src = transform; 
-            foreach (var c in components) { if (c.destroyed) continue; var n = (Component)c.CloneShallow(); n.go = g; g.components.Add(n); }
+            var g = new GameObject(name); g.components.Clear(); g.layer = layer; g.tag = tag; g.active = active; map[this] = g;
+            foreach (var c in components) { if (c.destroyed) continue; var n = (Component)c.CloneShallow(); n.go = g; g.components.Add(n); map[c] = n; if (n is MonoBehaviour b) b.awoken = false; }
             var nt = g.transform; nt.children = new List<Transform>(); nt.parentT = null;
-            foreach (var ch in src.children) { if (!ch) continue; var cg = (GameObject)ch.gameObject.CloneObject(); cg.transform.SetParent(nt, false); }
+            foreach (var ch in transform.children) { if (!ch) continue; var cg = (GameObject)ch.gameObject.CloneInto(map); cg.transform.SetParent(nt, false); }
             return g;
         }
     }
-    public struct Scene { public string name => ""; public bool IsValid() => true; }
+    public struct Scene { public string name => ""; public bool IsValid() => true; public bool isLoaded => true; }
     public class Component : Object
     {
         internal GameObject go;
@@ -89,7 +159,8 @@ namespace UnityEngine
         public Transform transform => go?.transform;
         public string tag { get => go.tag; set => go.tag = value; }
         internal Object CloneShallow() => (Object)MemberwiseClone();
-        protected internal override Object CloneObject() { var g = (GameObject)go.CloneObject(); return g.components[go.components.IndexOf(this)]; }
+        internal override Object CloneInto(Dictionary<Object, Object> map) { go.CloneInto(map); return map[this]; }
+        internal virtual void OnAdded() { }
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);
         public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
@@ -114,6 +185,7 @@ namespace UnityEngine
     public class WaitForEndOfFrame : YieldInstruction { }
     public class MonoBehaviour : Behaviour
     {
+        internal bool awoken;
         public Coroutine StartCoroutine(System.Collections.IEnumerator e) => new Coroutine();
         public void StopCoroutine(Coroutine c) { }
         public void StopAllCoroutines() { }
@@ -156,6 +228,7 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 d) => rotation * Vector3.Scale(lossyScale, d);
+        public Vector3 InverseTransformVector(Vector3 d) { var s = lossyScale; var v = Quaternion.Inverse(rotation) * d; return new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z); }
         public void Translate(Vector3 d) => position += rotation * d;
         public void Rotate(Vector3 e) => localRotation = localRotation * Quaternion.Euler(e);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));

@@ -26,6 +26,7 @@ namespace UnityEngine
         public void SetPixels(Color[] c) => pixels = (Color[])c.Clone();
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
     public enum TextureWrapMode { Repeat, Clamp }
@@ -98,6 +99,8 @@ namespace UnityEngine
         public bool receiveShadows { get; set; }
         public Bounds bounds { get { var f = GetComponent<MeshFilter>(); var m = f != null && f.sharedMesh != null ? f.sharedMesh.bounds : default; return new Bounds(transform.TransformPoint(m.center), Vector3.Scale(transform.lossyScale, m.size)); } }
         public int sortingOrder { get; set; }
+        // No renderer here; an enabled renderer on an active object counts as seen.
+        public bool isVisible => enabled && gameObject.activeInHierarchy;
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
@@ -120,6 +123,7 @@ namespace UnityEngine
         public void SetPosition(int i, Vector3 p) => points[i] = p;
         public Vector3 GetPosition(int i) => points[i];
         public void SetPositions(Vector3[] p) { points = (Vector3[])p.Clone(); }
+        public int GetPositions(Vector3[] p) { int n = Math.Min(p.Length, points.Length); Array.Copy(points, p, n); return n; }
     }
     public enum LineTextureMode { Stretch, Tile }
     public enum LineAlignment { View, TransformZ }
@@ -147,6 +151,13 @@ namespace UnityEngine
         public Vector3 GetPosition(int i) => points[i];
         public int GetPositions(Vector3[] result) { int n = Math.Min(result.Length, points.Count); points.CopyTo(0, result, 0, n); return n; }
     }
+    public class Camera : Behaviour
+    {
+        public static Camera main;
+        public int cullingMask { get; set; } = -1;
+    }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public static class QualitySettings { public static ColorSpace activeColorSpace => ColorSpace.Linear; }
     public class Light : Behaviour { public float range { get; set; } = 10f; public float intensity { get; set; } = 1f; public Color color { get; set; } = Color.white; public LightType type { get; set; } }
     public enum LightType { Spot, Directional, Point }
     public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; public LOD(float h, Renderer[] r) { screenRelativeTransitionHeight = h; renderers = r; } }

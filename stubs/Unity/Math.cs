@@ -73,7 +73,8 @@ namespace UnityEngine
         public static Vector3 Reflect(Vector3 d, Vector3 n) => d - 2f * Dot(n, d) * n;
         public static Vector3 ClampMagnitude(Vector3 v, float m) => v.sqrMagnitude > m * m ? v.normalized * m : v;
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z)); public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+        public override string ToString() => ToString("F2");
+        public string ToString(string f) => $"({x.ToString(f)}, {y.ToString(f)}, {z.ToString(f)})";
     }
     public struct Vector4
     {
@@ -82,6 +83,7 @@ namespace UnityEngine
         public static Vector4 zero => default; public static Vector4 one => new Vector4(1, 1, 1, 1);
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0); public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
         public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
+        public string ToString(string f) => $"({x.ToString(f)}, {y.ToString(f)}, {z.ToString(f)}, {w.ToString(f)})";
     }
     public struct Quaternion
     {
@@ -163,6 +165,9 @@ namespace UnityEngine
         public Vector3 MultiplyVector(Vector3 v) => rot * Vector3.Scale(scale, v);
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { pos = a.MultiplyPoint3x4(b.pos), rot = a.rot * b.rot, scale = Vector3.Scale(a.scale, b.scale) };
         public Vector3 lossyScale => scale; public Quaternion rotation => rot;
+        public float m03 => pos.x; public float m13 => pos.y; public float m23 => pos.z;
+        // Row i of the TRS matrix: the rotated, scaled axes in columns 0 to 2, the translation in 3.
+        public Vector4 GetRow(int i) { Vector3 a = rot * new Vector3(scale.x, 0, 0), b = rot * new Vector3(0, scale.y, 0), c = rot * new Vector3(0, 0, scale.z); return new Vector4(a[i], b[i], c[i], pos[i]); }
     }
     public struct Keyframe
     {
