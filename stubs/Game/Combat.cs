@@ -284,7 +284,7 @@ public class WeaponLoadState : MonoBehaviour
 
 public class MeleeWeaponTrail : MonoBehaviour
 {
-    private Material _material;
+    internal Material _material;
     public bool m_emit;
     public Color _color = Color.white;
 }

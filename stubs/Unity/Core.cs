@@ -10,7 +10,9 @@ namespace UnityEngine
     public enum Space { World, Self }
     public class Object
     {
-        public string name { get; set; } = "";
+        string ownName = "";
+        // A component shares its game object's name, as in Unity.
+        public string name { get => this is Component c && c.go != null ? c.go.name : ownName; set { if (this is Component c && c.go != null) c.go.name = value; else ownName = value; } }
         public HideFlags hideFlags { get; set; }
         internal bool destroyed;
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
@@ -220,7 +222,7 @@ namespace UnityEngine
         public void SetAsFirstSibling() { }
         public void SetAsLastSibling() { }
         public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
-        public Transform Find(string n) { foreach (var c in children) if (c.name == n || c.gameObject.name == n) return c; return null; }
+        public Transform Find(string n) { int i = n.IndexOf('/'); if (i >= 0) return Find(n.Substring(0, i))?.Find(n.Substring(i + 1)); foreach (var c in children) if (c.name == n || c.gameObject.name == n) return c; return null; }
         public Transform FindChild(string n) => Find(n);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
