@@ -63,7 +63,7 @@ namespace AmmoVariants
         internal static AudioClip PlainsBlastArrow;
         internal static AudioClip PlainsBlastBolt;
         private static AudioClip fuse;
-        private static readonly AudioClip[] YonduSounds = new AudioClip[5];
+        private static readonly AudioClip[] YonduSounds = new AudioClip[6];
         internal static Texture2D YonduAlbedo;
 
         private static AssetBundle bundle;
@@ -134,7 +134,7 @@ namespace AmmoVariants
             PlainsBlastArrow = LoadWave("explosive_plains_blast_arrow");
             PlainsBlastBolt = LoadWave("explosive_plains_blast_bolt");
             fuse = LoadWave("explosive_fuse");
-            // Yondu cues: 0 launch, 1 to 3 hunt, 4 return.
+            // Yondu cues: 0 launch, 1 to 3 hunt, 4 return, 5 catch.
             for (int i = 0; i < YonduSounds.Length; i++) YonduSounds[i] = LoadWave("yondu_whistle_" + i);
             LoadIcon(YonduFlight.ItemName);
             YonduAlbedo = Texture("yondu_albedo");
