@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 
@@ -53,10 +54,21 @@ namespace AmmoVariants
     [HarmonyPriority(Priority.Last)]
     internal static class ProjectileSetupPatch
     {
-        private static void Postfix(Projectile __instance, ItemDrop.ItemData ammo, ItemDrop.ItemData item)
+        private static void Postfix(Projectile __instance, Character owner, Vector3 velocity, ItemDrop.ItemData ammo, ItemDrop.ItemData item)
         {
             Shots.OnSetup(__instance, ammo, item);
             AmmoBallistaTrail.Attach(__instance, ammo);
+            // A Yondu round claims the booking its burst's attack made in UseAmmo.
+            __instance.GetComponent<YonduFlight>()?.Begin(owner as Player, Shots.BurstAttack, velocity, Shots.burstDraw);
+        }
+    }
+
+    [HarmonyPatch(typeof(Attack), "UseAmmo")]
+    internal static class AttackUseAmmoPatch
+    {
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator)
+        {
+            return YonduFlight.GuardAmmo(instructions, generator);
         }
     }
 

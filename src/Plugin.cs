@@ -235,7 +235,7 @@ namespace AmmoVariants
             // A Color entry has no value range, so any colour the file parses is accepted.
             EnergyColor = Config.Bind("Energy", "Color", new Color(0.78f, 0.92f, 1.0f, 0.55f), new ConfigDescription(
                 "Tint of the energy bolt and arrow, pale blue-white and translucent.", null, synced));
-            YonduTestDurability = Config.Bind("Energy", "YonduDurability", 100f, new ConfigDescription(
+            YonduTestDurability = Config.Bind("Yondu", "Durability", 100f, new ConfigDescription(
                 "Durability of the Yondu arrow; each guided strike wears one point.", new AcceptableValueRange<float>(1f, 1000f), synced));
 
             // Impact shares scale with the shot's damage as fired, while the blast shares below

@@ -28,9 +28,13 @@ internal sealed class ShotState
 [HarmonyPatch(typeof(Projectile), "FixedUpdate")]
 internal static class ProjectileUpdatePatch
 {
-    private static void Prefix(Projectile __instance)
+    private static bool Prefix(Projectile __instance)
     {
+        // A Yondu round flies by its own steps in place of the native ones.
+        var yondu = __instance.GetComponent<YonduFlight>();
+        if (yondu != null) { yondu.Tick(); return false; }
         Shots.BeforeUpdate(__instance);
+        return true;
     }
 
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)

@@ -170,6 +170,7 @@ namespace AmmoVariants
             // Secondary detection matters only when the multishot plugin is present. Otherwise
             // every burst counts as primary.
             FiringSecondary = BsmInstalled && IsSecondary(attack);
+            BurstAttack = attack;
             burstSoundPending = true;
             // Non-drawn attacks count as full draw (1). Explosive blast damage scales with this
             // value.
@@ -183,6 +184,7 @@ namespace AmmoVariants
         internal static void EndBurst()
         {
             FiringSecondary = false;
+            BurstAttack = null;
             burstSoundPending = false;
             burstDraw = 1f;
         }
@@ -969,7 +971,9 @@ namespace AmmoVariants
         /// Draw fraction of the current burst, set by BeginBurst and reset to full draw by
         /// EndBurst.
         /// </summary>
-        static float burstDraw = 1f;
+        internal static float burstDraw = 1f;
+        /// <summary>The attack whose burst is firing, for the Yondu round to claim its booking.</summary>
+        internal static Attack BurstAttack;
         static readonly AccessTools.FieldRef<Humanoid, bool> SecondaryRef = AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
         /// <summary>
         /// The static solid-ray mask that TranspileUpdate replaces with RayMask.

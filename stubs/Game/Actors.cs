@@ -99,6 +99,8 @@ public class Inventory
     public readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public void RemoveItem(ItemDrop.ItemData item, int amount)
+    { item.m_stack -= amount; if (item.m_stack <= 0) m_inventory.Remove(item); }
 }
 
 public class BaseAI : MonoBehaviour

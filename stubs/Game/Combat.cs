@@ -97,9 +97,22 @@ public class Attack
     protected ItemDrop.ItemData m_ammoItem;
     protected float m_attackDrawPercentage;
     public Attack Clone() => (Attack)MemberwiseClone();
-    /// Host hook: binds the attack to its user, weapon and ammo as starting an attack does.
-    public void Start(Humanoid character, ItemDrop.ItemData weapon, ItemDrop.ItemData ammo, float drawPercentage = 1f)
-    { m_character = character; m_weapon = weapon; m_ammoItem = ammo; m_attackDrawPercentage = drawPercentage; }
+    /// Host hook: binds the attack to its user and weapon as starting an attack does; an attack
+    /// whose weapon takes ammo starts only when UseAmmo finds and spends one.
+    public bool Start(Humanoid character, ItemDrop.ItemData weapon, float drawPercentage = 1f)
+    { m_character = character; m_weapon = weapon; m_attackDrawPercentage = drawPercentage; return UseAmmo(out m_ammoItem); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool UseAmmo(out ItemDrop.ItemData ammoItem)
+    {
+        ammoItem = null;
+        if (string.IsNullOrEmpty(m_weapon.m_shared.m_ammoType)) return true;
+        ammoItem = m_character.GetAmmoItem();
+        if (ammoItem == null || !m_character.GetInventory().ContainsItem(ammoItem)) return false;
+        if (ammoItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) return false;
+        m_character.GetInventory().RemoveItem(ammoItem, 1);
+        m_ammoItem = ammoItem;
+        return true;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ProjectileAttackTriggered()
     {
