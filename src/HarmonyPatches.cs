@@ -86,4 +86,22 @@ namespace AmmoVariants
             if (__state) Shots.AfterHit(__instance, collider);
         }
     }
+
+    [HarmonyPatch(typeof(Aoe), "OnHit")]
+    internal static class AoeHitPatch
+    {
+        private static bool Prefix(Aoe __instance, Collider collider)
+        {
+            return Explosive.AllowHit(__instance, collider);
+        }
+    }
+
+    [HarmonyPatch(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip), new[] { typeof(ItemDrop.ItemData), typeof(int), typeof(bool), typeof(float), typeof(int) })]
+    internal static class ItemTooltipPatch
+    {
+        private static void Postfix(ItemDrop.ItemData item, int qualityLevel, float worldLevel, ref string __result)
+        {
+            __result = Shots.Tooltip(item, qualityLevel, worldLevel, __result);
+        }
+    }
 }

@@ -571,6 +571,7 @@ namespace AmmoVariants
             if (st.Kind == Items.AmmoKind.Explosive && !st.Stuck && !st.Dud)
             {
                 st.Dud = water; st.Stuck = !water; st.Fuse = Plugin.ExplosiveFuse.Value; st.LastPosition = hitPoint;
+                if (st.Stuck) Explosive.Heard(projectile);
                 if (Plugin.LogCounters.Value) Plugin.Log.LogInfo(water ? "explosive dud, the shot hit water" : $"explosive fuse {st.Fuse:F2} s, stuck in {(creature != null ? creature.m_name : collider != null ? collider.name : "nothing")}");
             }
             if (st.Kind != Items.AmmoKind.Energy) { LogHit(projectile, st, creature); return true; }

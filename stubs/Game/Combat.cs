@@ -252,6 +252,18 @@ public class Aoe : MonoBehaviour
         m_owner = owner; m_weapon = item; m_ammo = ammo;
         if (hitData != null && m_useAttackSettings) { m_damage = hitData.m_damage; m_toolTier = hitData.m_toolTier; m_skill = hitData.m_skill; }
     }
+    /// One collider inside the blast: damage scaled by the distance curve, with the tool tier.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool OnHit(Collider collider, Vector3 hitPoint)
+    {
+        IDestructible target = collider.GetComponentInParent<IDestructible>();
+        if (target == null || (!m_hitOwner && ReferenceEquals(target, m_owner))) return false;
+        float scale = m_scaleDamageByDistance ? m_distanceScaleCurve.Evaluate(Mathf.Clamp01(Vector3.Distance(hitPoint, transform.position) / m_radius)) : 1f;
+        HitData.DamageTypes damage = m_damage;
+        damage.Modify(scale);
+        target.Damage(new HitData { m_damage = damage, m_point = hitPoint, m_toolTier = m_toolTier, m_skill = m_skill, m_dodgeable = m_dodgeable, m_blockable = m_blockable });
+        return true;
+    }
 }
 
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, All = 7 }
@@ -261,14 +273,14 @@ public class Destructible : MonoBehaviour, IDestructible
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
     public int m_minToolTier;
-    public void Damage(HitData hit) { m_health -= hit.m_damage.GetTotalDamage(); }
+    public void Damage(HitData hit) { if (hit.m_toolTier >= m_minToolTier) m_health -= hit.m_damage.GetTotalDamage(); }
 }
 
 public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 1f;
     public int m_minToolTier;
-    public void Damage(HitData hit) { m_health -= hit.m_damage.m_chop; }
+    public void Damage(HitData hit) { if (hit.m_toolTier >= m_minToolTier) m_health -= hit.m_damage.m_chop; }
 }
 
 public class TreeLog : MonoBehaviour, IDestructible

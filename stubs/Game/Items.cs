@@ -23,6 +23,10 @@ public class ItemDrop : MonoBehaviour
             if (quality > 1) d.Add(m_shared.m_damagesPerLevel, quality - 1);
             return d;
         }
+        /// The item's tooltip: its description, then its damage lines.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1) =>
+            item.m_shared.m_description + "\n" + item.GetDamage(qualityLevel, worldLevel).GetTooltipString(item.m_shared.m_skillType);
         public class SharedData
         {
             public string m_name = "";
