@@ -125,7 +125,7 @@ public class Attack
     private void FireProjectileBurst()
     {
         ItemDrop.ItemData ammo = m_ammoItem;
-        GameObject prefab = m_attackProjectile;
+        GameObject prefab = ammo != null && ammo.m_shared.m_attack.m_attackProjectile != null ? ammo.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
         GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir);
         for (int i = 0; i < m_projectiles; i++)
         {
