@@ -223,6 +223,8 @@ public class Projectile : MonoBehaviour
             target.Damage(hit);
         }
         m_hitEffects.Create(hitPoint, Quaternion.identity);
+        // A shot that stops only on terrain flies on through what it damages.
+        if (m_onlyStopOnTerrain && target != null) return;
         m_didHit = true;
         transform.position = hitPoint;
         m_vel = Vector3.zero;
