@@ -130,6 +130,7 @@ namespace AmmoVariants.Tests
                 var player = Host.NewPlayer();
                 var shot = Host.Fire(player, Host.Weapon(true), Host.Ammo("BoltBoneExplosive")).Single();
                 var wall = new GameObject("wall").AddComponent<BoxCollider>();
+                wall.gameObject.AddComponent<Destructible>();
                 Host.Hit(shot, wall, new Vector3(50f, 1f, 52f));
                 Blasts.Clear();
                 for (int i = 0; i < 70; i++) Host.Step(shot);
