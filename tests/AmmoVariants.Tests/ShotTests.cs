@@ -13,12 +13,9 @@ namespace AmmoVariants.Tests
     public class ShotTests
     {
         static readonly List<Aoe> Blasts = new List<Aoe>();
-        static bool blastsWatched;
 
-        public ShotTests()
+        static ShotTests()
         {
-            if (blastsWatched) return;
-            blastsWatched = true;
             new Harmony("tests.blasts").Patch(AccessTools.Method(typeof(Aoe), nameof(Aoe.Setup)),
                 postfix: new HarmonyMethod(typeof(ShotTests), nameof(RecordBlast)));
         }
