@@ -196,8 +196,9 @@ namespace AmmoVariants
         {
             // With a kind whose enum value is k, the first projectile gets 2 + (k-1)*2, plus 1 for
             // a crossbow. For k = 1 a bow gets 2 and a crossbow 3; for k = 2 a bow gets 4. Later
-            // projectiles always get 1. OnSetup may add a tier offset afterwards.
-            int sound = burstSoundPending ? 2 + ((int)kind - 1) * 2 + (crossbow ? 1 : 0) : 1;
+            // projectiles, and Yondu rounds, which play their own whistle, always get 1. OnSetup
+            // may add a tier offset afterwards.
+            int sound = burstSoundPending && kind != Items.AmmoKind.Yondu ? 2 + ((int)kind - 1) * 2 + (crossbow ? 1 : 0) : 1;
             burstSoundPending = false;
             return sound;
         }
