@@ -52,13 +52,18 @@ namespace UnityEngine
         public static Object Instantiate(Object original) => Instantiate<Object>(original);
         internal virtual Object CloneInto(Dictionary<Object, Object> map) { var c = (Object)MemberwiseClone(); map[this] = c; return c; }
         // Fields that are plain data (not Unity objects) are copied deeply, as Unity serializes
-        // them; references into the copied hierarchy point at the copies.
+        // them; references into the copied hierarchy point at the copies. A script's field that
+        // Unity does not serialize (private without SerializeField, or NonSerialized) starts
+        // fresh, as the script's constructor sets it.
         static void Remap(Component c, Dictionary<Object, Object> map)
         {
             var seen = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+            object fresh = null;
             for (var t = c.GetType(); t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    f.SetValue(c, Copy(f.GetValue(c), map, seen));
+                    if (t.Namespace != "UnityEngine" && (f.IsNotSerialized || !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null))
+                        f.SetValue(c, f.GetValue(fresh ??= Activator.CreateInstance(c.GetType())));
+                    else f.SetValue(c, Copy(f.GetValue(c), map, seen));
         }
         static object Copy(object v, Dictionary<Object, Object> map, Dictionary<object, object> seen)
         {

@@ -38,6 +38,9 @@ namespace AmmoVariants.Tests
                 Assert.Equal(0.2f, p.m_raiseSkillAmount, 3);
                 Assert.InRange(Vector3.Angle(p.GetVelocity(), Vector3.forward), 0f, 4.01f);
             });
+            var boar = Host.Enemy(new Vector3(0f, 1f, 8f));
+            foreach (var p in pellets) Host.Hit(p, Host.ColliderOf(boar), boar.transform.position);
+            Assert.Equal(pellets.Sum(p => p.m_damage.GetTotalDamage()), 1000f - boar.m_health, 2);
         }
 
         [Fact]
