@@ -33,6 +33,9 @@ public static class World
         foreach (var name in Bolts) Ammo(name, "$ammo_bolts", "arbalest_projectile_" + name, 30f + 12f * tier++, workbench);
         tier = 0;
         foreach (var name in Arrows) Ammo(name, "$ammo_arrows", "bow_projectile_" + name, 20f + 6f * tier++, workbench);
+        tier = 0;
+        foreach (var name in new[] { "TurretBoltWood", "TurretBoltBone", "TurretBolt", "TurretBoltFlametal", "TurretBoltBloodgold" })
+            Ammo(name, "$ammo_turretbolt", "turretbolt_projectile_" + name, 60f + 20f * tier++, null);
         Add(Box("bow_projectile_charred", 0.8f));
 
         var blast = new GameObject("siegebomb_explosion");
@@ -109,7 +112,7 @@ public static class World
         return drop;
     }
 
-    /// An ammo item firing its own projectile, with the vanilla recipe at the workbench.
+    /// An ammo item firing its own projectile, with the vanilla recipe at the given station, if any.
     static void Ammo(string name, string ammoType, string projectileName, float pierce, CraftingStation station)
     {
         var projectile = Box(projectileName, ammoType == "$ammo_bolts" ? 0.6f : 0.9f);
@@ -123,6 +126,7 @@ public static class World
         shared.m_maxStackSize = 100;
         shared.m_damages.m_pierce = pierce;
         shared.m_attack.m_attackProjectile = projectile;
+        if (station == null) return;
         var recipe = ScriptableObject.CreateInstance<Recipe>();
         recipe.name = "Recipe_" + name;
         recipe.m_item = drop;

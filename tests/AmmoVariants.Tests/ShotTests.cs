@@ -1,5 +1,5 @@
 // Firing and hits: scatter bursts, piercing through creatures, energy falloff and range, explosive
-// fuses and blasts, the ammo tooltip, and the rules these rest on.
+// fuses and blasts, ballista trails, the ammo tooltip, and the rules these rest on.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -149,6 +149,27 @@ namespace AmmoVariants.Tests
             var plain = Host.Ammo("ArrowWood");
             Assert.Equal(plain.m_shared.m_description + "\n" + plain.GetDamage().GetTooltipString(plain.m_shared.m_skillType),
                 ItemDrop.ItemData.GetTooltip(plain, 1, false, 0f));
+        }
+
+        [Fact]
+        public void A_ballista_bolt_draws_a_trail_tinted_for_it_and_names_itself_for_other_clients()
+        {
+            var tints = new List<Color>();
+            foreach (string name in AmmoBallistaTrail.AmmoNames)
+            {
+                var bolt = Host.Ammo(name);
+                var prefab = bolt.m_shared.m_attack.m_attackProjectile;
+                Assert.NotNull(prefab.GetComponent<AmmoBallistaTrail>());
+                var shot = UnityEngine.Object.Instantiate(prefab).GetComponent<Projectile>();
+                shot.Setup(null, Vector3.forward * 50f, -1f, new HitData(), null, bolt);
+                var trail = Host.Field<TrailRenderer>(shot.GetComponent<AmmoBallistaTrail>(), "trail");
+                Assert.Equal(0.6f, trail.startColor.a, 3);
+                tints.Add(trail.startColor);
+                Assert.Equal(name, shot.GetComponent<ZNetView>().GetZDO().GetString("AmmoVariants_ballista_ammo".GetStableHashCode()));
+            }
+            Assert.Equal(5, tints.Distinct().Count());
+            Assert.Equal(new Color(0xCF / 255f, 0x60 / 255f, 0x41 / 255f, 0.6f), tints[3]);
+            Assert.Null(Host.Fire(Host.NewPlayer(), Host.Weapon(true), Host.Ammo("BoltIron")).Single().GetComponent<AmmoBallistaTrail>());
         }
 
         [Fact]
