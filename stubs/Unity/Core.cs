@@ -22,7 +22,19 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public int GetInstanceID() => base.GetHashCode();
         public override string ToString() => name;
-        public static void Destroy(Object o) { if (o is not null) { o.destroyed = true; if (o is GameObject g) foreach (var c in g.components) c.destroyed = true; } }
+        // Like Unity, runs OnDisable on enabled behaviours of active objects, then OnDestroy on awoken
+        // ones, once; an object's children go with it. Its components are marked last, so handlers still find them.
+        public static void Destroy(Object o)
+        {
+            if (!o) return;
+            var g = o as GameObject;
+            var cs = g != null ? g.GetComponentsInChildren<Component>(true) : o is Component k ? new[] { k } : new Component[0];
+            o.destroyed = true;
+            bool Live(Component c) => (object)c == o || !c.destroyed;
+            foreach (var c in cs) if (c is MonoBehaviour b && b.isActiveAndEnabled && Live(b)) GameObject.Call(b, "OnDisable");
+            foreach (var c in cs) if (c is MonoBehaviour b && b.awoken && Live(b)) GameObject.Call(b, "OnDestroy");
+            foreach (var c in cs) { c.destroyed = true; if (g != null) c.go.destroyed = true; }
+        }
         public static void Destroy(Object o, float t) => Destroy(o);
         public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DestroyImmediate(Object o, bool allow) => Destroy(o);
@@ -112,7 +124,7 @@ namespace UnityEngine
             if (!b.awoken) { b.awoken = true; Call(b, "Awake"); }
             if (b.enabled && !b.destroyed) Call(b, "OnEnable");
         }
-        static void Call(MonoBehaviour b, string method)
+        internal static void Call(MonoBehaviour b, string method)
         {
             for (var t = b.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
             {
