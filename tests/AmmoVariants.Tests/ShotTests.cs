@@ -116,6 +116,24 @@ namespace AmmoVariants.Tests
         }
 
         [Fact]
+        public void A_charge_removed_during_its_fuse_blows_once_at_its_last_place_but_not_once_blown_or_a_dud()
+        {
+            var player = Host.NewPlayer();
+            var enemy = Host.Enemy(new Vector3(0f, 1f, 10f));
+            Collider water = new GameObject("water").AddComponent<BoxCollider>();
+            foreach (var (at, steps, blasts) in new[] { (Host.ColliderOf(enemy), 10, 1), (Host.ColliderOf(enemy), 64, 0), (water, 10, 0) })
+            {
+                var shot = Host.Fire(player, Host.Weapon(false), Host.Ammo("ArrowFireExplosive")).Single();
+                Host.Hit(shot, at, enemy.transform.position, water: at == water);
+                for (int i = 0; i < steps; i++) Host.Step(shot);
+                Blasts.Clear();
+                UnityEngine.Object.Destroy(shot.gameObject);
+                Assert.Equal(blasts, Blasts.Count);
+                Assert.All(Blasts, b => Assert.Equal(enemy.transform.position, b.transform.position));
+            }
+        }
+
+        [Fact]
         public void A_blast_inside_a_workbench_range_spares_buildings_but_not_creatures()
         {
             var bench = new GameObject("piece_workbench").AddComponent<CraftingStation>();
