@@ -1,5 +1,7 @@
 // Stand-in for Unity's rendering, audio, particle, physics and asset classes: they keep the values
-// set on them and draw, play, simulate and hit nothing (engine work, not rebuilt).
+// set on them and draw, play and simulate nothing (engine work, not rebuilt). Physics queries test
+// the sphere, capsule and box colliders of active objects in plain geometry; prefabs the game's
+// network scene keeps are assets outside the scene and are not hit.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -163,7 +165,7 @@ namespace UnityEngine
     public struct LOD { public float screenRelativeTransitionHeight; public Renderer[] renderers; public LOD(float h, Renderer[] r) { screenRelativeTransitionHeight = h; renderers = r; } }
     public class LODGroup : Behaviour { LOD[] lods = new LOD[0]; public LOD[] GetLODs() => lods; public void SetLODs(LOD[] l) => lods = l; }
     public class Rigidbody : Component { public Vector3 velocity { get; set; } public bool isKinematic { get; set; } public bool useGravity { get; set; } = true; }
-    public class Collider : Component { public bool enabled { get; set; } = true; public bool isTrigger { get; set; } public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(); public Bounds bounds => new Bounds(transform.position, Vector3.zero); public Vector3 ClosestPoint(Vector3 p) => transform.position; }
+    public class Collider : Component { public bool enabled { get; set; } = true; public bool isTrigger { get; set; } public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(); public Bounds bounds => new Bounds(transform.position, Vector3.zero); public Vector3 ClosestPoint(Vector3 p) => transform.position; internal static readonly List<Collider> s_all = new List<Collider>(); internal override void OnAdded() => s_all.Add(this); }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } }
     public class CapsuleCollider : Collider { public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public Vector3 center { get; set; } }
     public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; public Vector3 center { get; set; } }
@@ -176,13 +178,70 @@ namespace UnityEngine
         public float distance { get; set; }
         public Transform transform => collider?.transform;
     }
-    /// <summary>No physics world: every query hits nothing.</summary>
+    /// <summary>A cast finds what a sphere of its radius (0 for a ray) meets along its path, each
+    /// capsule taken as a sphere about its axis point nearest the path and a box's faces widened by
+    /// the radius. As in Unity, a ray starting inside a collider misses it and a sphere starting
+    /// inside meets it at distance 0.</summary>
     public static class Physics
     {
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance, int mask) => new RaycastHit[0];
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float distance, int mask) => new RaycastHit[0];
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float distance, int mask) { hit = default; return false; }
-        public static Collider[] OverlapSphere(Vector3 p, float r, int mask) => new Collider[0];
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance, int mask) => SphereCastAll(origin, 0f, direction, distance, mask);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float distance, int mask)
+        {
+            var hits = new List<RaycastHit>();
+            direction = direction.normalized;
+            foreach (var c in Live(mask))
+            {
+                float t = Cast(c, origin, radius, direction, out var normal);
+                if (t >= 0f && t <= distance) hits.Add(new RaycastHit { collider = c, distance = t, normal = normal, point = origin + direction * t - normal * radius });
+            }
+            return hits.ToArray();
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float distance, int mask)
+        { hit = RaycastAll(origin, direction, distance, mask).OrderBy(h => h.distance).FirstOrDefault(); return hit.collider != null; }
+        public static Collider[] OverlapSphere(Vector3 p, float r, int mask) => Live(mask).Where(c => Cast(c, p, r, Vector3.forward, out _) == 0f).ToArray();
+        static List<Collider> Live(int mask)
+        {
+            Collider.s_all.RemoveAll(c => !c);
+            return Collider.s_all.Where(c => c.enabled && !c.isTrigger && c.gameObject.activeInHierarchy && (mask & 1 << c.gameObject.layer) != 0
+                && !(ZNetScene.instance && ZNetScene.instance.m_prefabs.Contains(c.transform.root.gameObject))).ToList();
+        }
+        // Distance along d at which the sphere first meets the collider, or -1 for a miss.
+        static float Cast(Collider c, Vector3 o, float r, Vector3 d, out Vector3 n)
+        {
+            var t = c.transform; var s = t.lossyScale; n = -d;
+            if (c is BoxCollider box)
+            {
+                var q = Quaternion.Inverse(t.rotation);
+                Vector3 lo = q * (o - t.TransformPoint(box.center)), ld = q * d;
+                float near = float.NegativeInfinity, far = float.PositiveInfinity; int axis = 0;
+                for (int i = 0; i < 3; i++)
+                {
+                    float h = Mathf.Abs(box.size[i] * s[i]) / 2f + r;
+                    if (ld[i] == 0f) { if (Mathf.Abs(lo[i]) > h) return -1f; continue; }
+                    float a = (-h - lo[i]) / ld[i], b = (h - lo[i]) / ld[i];
+                    if (Mathf.Min(a, b) > near) { near = Mathf.Min(a, b); axis = i; }
+                    far = Mathf.Min(far, Mathf.Max(a, b));
+                }
+                if (near > far || far < 0f) return -1f;
+                if (near < 0f) return r > 0f ? 0f : -1f;
+                var ln = Vector3.zero; ln[axis] = -Mathf.Sign(ld[axis]);
+                n = t.rotation * ln;
+                return near;
+            }
+            float R, h2 = 0f; Vector3 at, up = t.up;
+            if (c is SphereCollider sphere) { R = sphere.radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)); at = t.TransformPoint(sphere.center); }
+            else if (c is CapsuleCollider capsule) { R = capsule.radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z)); h2 = Mathf.Max(0f, capsule.height * Mathf.Abs(s.y) / 2f - R); at = t.TransformPoint(capsule.center); }
+            else return -1f;
+            R += r;
+            var inside = at + up * Mathf.Clamp(Vector3.Dot(o - at, up), -h2, h2);
+            if ((o - inside).sqrMagnitude <= R * R) return r > 0f ? 0f : -1f;
+            var axisPoint = at + up * Mathf.Clamp(Vector3.Dot(o + d * Mathf.Max(0f, Vector3.Dot(at - o, d)) - at, up), -h2, h2);
+            var m = o - axisPoint; float bm = Vector3.Dot(m, d), qm = m.sqrMagnitude - R * R;
+            if (bm > 0f || bm * bm < qm) return -1f;
+            float hit = -bm - Mathf.Sqrt(bm * bm - qm);
+            n = (o + d * hit - axisPoint).normalized;
+            return hit;
+        }
     }
     public class AudioClip : Object
     {

@@ -1,5 +1,6 @@
 // The Yondu arrow: booked instead of spent, one round in the air per player, a flight that finds
-// no target comes home and frees the booking, and the rules of booking and repeat strikes.
+// no target comes home and frees the booking, guided strikes that take turns between enemies, and
+// the rules of booking and repeat strikes.
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -31,6 +32,28 @@ namespace AmmoVariants.Tests
             Assert.True(Host.Field<bool>(flight, "finished"));
             Assert.True((round.transform.position - player.GetCenterPoint()).magnitude <= 0.75f);
             Assert.Single(Host.Fire(player, bow, arrow));
+        }
+
+        [Fact]
+        public void Guided_strikes_take_turns_wear_the_arrow_and_lose_a_tenth_on_repeats()
+        {
+            var player = Host.NewPlayer();
+            player.transform.position = new Vector3(500f, 0f, 0f);
+            var first = Host.Enemy(new Vector3(505f, 0f, 20f));
+            var second = Host.Enemy(new Vector3(495f, 0f, 25f));
+            var arrow = Host.Ammo("ArrowBloodGoldYondu", 1);
+            var round = Host.Fire(player, Host.Weapon(false), arrow).Single();
+            var flight = round.GetComponent<YonduFlight>();
+            for (int step = 0; step < 1000 && Host.Field<bool>(flight, "finished") == false; step++)
+            {
+                Time.time += Time.fixedDeltaTime;
+                Host.Step(round);
+            }
+            Assert.True((round.transform.position - player.GetCenterPoint()).magnitude <= 0.75f);
+            Assert.Equal(100f - YonduFlight.MaxStrikes, arrow.m_durability);
+            float fiveTurns = round.m_damage.GetTotalDamage() * (1f + 0.9f + 0.81f + 0.729f + 0.6561f);
+            Assert.Equal(fiveTurns, 1000f - first.m_health, 2);
+            Assert.Equal(fiveTurns, 1000f - second.m_health, 2);
         }
 
         [Fact]
