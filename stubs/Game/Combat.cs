@@ -254,12 +254,23 @@ public class Aoe : MonoBehaviour
         m_owner = owner; m_weapon = item; m_ammo = ammo;
         if (hitData != null && m_useAttackSettings) { m_damage = hitData.m_damage; m_toolTier = hitData.m_toolTier; m_skill = hitData.m_skill; }
     }
-    /// One collider inside the blast: damage scaled by the distance curve, with the tool tier.
+    private bool m_initRun = true;
+    /// The first update hits each collider inside the radius once.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FixedUpdate()
+    {
+        if (!m_initRun) return;
+        m_initRun = false;
+        foreach (Collider collider in Physics.OverlapSphere(transform.position, m_radius, -1)) OnHit(collider, collider.ClosestPoint(transform.position));
+    }
+    /// One collider inside the blast: damage scaled by the distance curve, with the tool tier;
+    /// without m_hitFriendly only enemies of the owner are hit.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool OnHit(Collider collider, Vector3 hitPoint)
     {
         IDestructible target = collider.GetComponentInParent<IDestructible>();
         if (target == null || (!m_hitOwner && ReferenceEquals(target, m_owner))) return false;
+        if (!m_hitFriendly && m_owner != null && target is Character character && !BaseAI.IsEnemy(m_owner, character)) return false;
         float scale = m_scaleDamageByDistance ? m_distanceScaleCurve.Evaluate(Mathf.Clamp01(Vector3.Distance(hitPoint, transform.position) / m_radius)) : 1f;
         HitData.DamageTypes damage = m_damage;
         damage.Modify(scale);

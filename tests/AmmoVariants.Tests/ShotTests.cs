@@ -97,8 +97,15 @@ namespace AmmoVariants.Tests
             var blast = Assert.Single(Blasts);
             Assert.Equal(enemy.transform.position, blast.transform.position);
 
-            Assert.True((bool)Host.Call(blast, "OnHit", Host.ColliderOf(enemy), enemy.transform.position));
+            var tame = Host.Enemy(enemy.transform.position);
+            tame.m_tamed = true;
+            var friend = Host.NewPlayer();
+            friend.transform.position = enemy.transform.position;
+            friend.gameObject.AddComponent<CapsuleCollider>();
+            Host.Call(blast, "FixedUpdate");
             Assert.True(1000f - enemy.m_health > impact);
+            Assert.Equal(1000f, tame.m_health);
+            Assert.Equal(10f, friend.m_health);
             var rock = new GameObject("rock").AddComponent<Destructible>();
             rock.m_health = 100f;
             rock.m_minToolTier = 99;
