@@ -240,7 +240,7 @@ namespace UnityEngine
         public void SetAsFirstSibling() { }
         public void SetAsLastSibling() { }
         public int GetSiblingIndex() => parentT == null ? 0 : parentT.children.IndexOf(this);
-        public Transform Find(string n) { int i = n.IndexOf('/'); if (i >= 0) return Find(n.Substring(0, i))?.Find(n.Substring(i + 1)); foreach (var c in children) if (c.name == n || c.gameObject.name == n) return c; return null; }
+        public Transform Find(string n) { int i = n.IndexOf('/'); if (i >= 0) return Find(n.Substring(0, i))?.Find(n.Substring(i + 1)); foreach (var c in children) if (c && (c.name == n || c.gameObject.name == n)) return c; return null; }
         public Transform FindChild(string n) => Find(n);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
