@@ -1,11 +1,13 @@
 // The game's part for the tests, as the host example does it: one stand-in world and one plug-in
-// for every test, with settings in a temporary folder that starts as a v0.1.0 file.
+// for every test, with settings in a temporary folder that starts as a v0.1.0 file, loaded after
+// the multishot and archery mods.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using AmmoVariants;
 using BepInEx;
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
@@ -26,6 +28,9 @@ namespace AmmoVariants.Tests
             ConfigFile = Path.Combine(Paths.ConfigPath, Plugin.ModGuid + ".cfg");
             File.WriteAllText(ConfigFile, "## Settings file was created by plugin AmmoVariants v0.1.0\n\n[Scatter]\nBowDamageShare = 0.15\n\n[Recipes]\nScatterYield = 20\n");
             World.Build();
+            // The loader lists the other mods before it starts this one.
+            Chainloader.PluginInfos["com.example.bowsecondarymultishot"] = new PluginInfo { Instance = new GameObject("bsm").AddComponent<BowSecondaryMultishot.BowSecondaryMultishotPlugin>() };
+            Chainloader.PluginInfos[AmmoCompatibility.BetterArcheryGuid] = new PluginInfo { Instance = new GameObject("ba").AddComponent<BetterArchery.BetterArcheryPlugin>() };
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             PrefabManager.InvokeVanillaPrefabsAvailable();
             ItemManager.InvokeItemsRegistered();

@@ -1,9 +1,8 @@
 // Loading: registration of items and recipes, recipe settings, the settings migration, recipe
-// unlocking, embedded assets and the archery-mod compatibility patches.
+// unlocking and embedded assets.
 using System;
 using System.IO;
 using System.Linq;
-using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
@@ -71,39 +70,6 @@ namespace AmmoVariants.Tests
             Assert.Same(AmmoAssets.Icon("ArrowWoodScatter"), Host.Ammo("ArrowWoodScatter").m_shared.m_icons[0]);
             Assert.ThrowsAny<Exception>(() => AmmoAssets.Bytes("no_such_resource.png"));
         }
-
-        [Fact]
-        public void The_archery_mod_shows_variant_models_and_keeps_its_own_for_vanilla_ammo()
-        {
-            var harmony = new Harmony("tests.compatibility");
-            AmmoCompatibility.Patch(harmony, typeof(BetterArchery.NockedArrow).Assembly);
-            try
-            {
-                var scatter = Host.Ammo("ArrowWoodScatter");
-                Assert.Equal("BA_NockedArrow", BetterArchery.NockedArrow.Build(scatter).name);
-                Assert.Equal("own", BetterArchery.NockedArrow.Build(Host.Ammo("ArrowWood")).name);
-                Assert.True(BetterArchery.RetrieveArrows.Run(scatter));
-                Assert.False(BetterArchery.RetrieveArrows.Run(Host.Ammo("ArrowWood")));
-            }
-            finally { harmony.UnpatchAll(harmony.Id); }
-        }
     }
 }
 
-// The two methods of the other archery mod that the compatibility patches find by name.
-namespace BetterArchery
-{
-    internal static class NockedArrow
-    {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static GameObject BuildVisual(ItemDrop.ItemData ammo) => new GameObject("own");
-        internal static GameObject Build(ItemDrop.ItemData ammo) => BuildVisual(ammo);
-    }
-
-    internal static class RetrieveArrows
-    {
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool Prefix(ItemDrop.ItemData ammo) => false;
-        internal static bool Run(ItemDrop.ItemData ammo) => Prefix(ammo);
-    }
-}
