@@ -165,7 +165,7 @@ namespace UnityEngine
         {
             var g = new GameObject(name); g.components.Clear(); g.layer = layer; g.tag = tag; g.active = active; map[this] = g;
             foreach (var c in components) { if (c.destroyed) continue; var n = (Component)c.CloneShallow(); n.go = g; g.components.Add(n); map[c] = n; if (n is MonoBehaviour b) b.awoken = false; }
-            foreach (var c in g.components) if (c is Collider k) k.OnAdded();
+            foreach (var c in g.components.ToArray()) c.OnAdded();
             var nt = g.transform; nt.children = new List<Transform>(); nt.parentT = null;
             foreach (var ch in transform.children) { if (!ch) continue; var cg = (GameObject)ch.gameObject.CloneInto(map); cg.transform.SetParent(nt, false); }
             return g;
