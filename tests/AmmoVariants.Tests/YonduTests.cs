@@ -10,6 +10,16 @@ namespace AmmoVariants.Tests
     [Collection("host")]
     public class YonduTests
     {
+        /// Steps the round on its own, with time running, until its flight ends or the steps run out.
+        static void Fly(Projectile round, YonduFlight flight, int steps)
+        {
+            for (int step = 0; step < steps && Host.Field<bool>(flight, "finished") == false; step++)
+            {
+                Time.time += Time.fixedDeltaTime;
+                Host.Step(round);
+            }
+        }
+
         [Fact]
         public void The_arrow_stays_in_the_inventory_flies_alone_and_comes_back()
         {
@@ -24,11 +34,7 @@ namespace AmmoVariants.Tests
             Assert.Empty(Host.Fire(player, bow, arrow));
             Assert.Equal("Yondu Arrow is still flying.", player.m_messages.Last());
 
-            for (int step = 0; step < 400 && Host.Field<bool>(flight, "finished") == false; step++)
-            {
-                Time.time += Time.fixedDeltaTime;
-                Host.Step(round);
-            }
+            Fly(round, flight, 400);
             Assert.True(Host.Field<bool>(flight, "finished"));
             Assert.True((round.transform.position - player.GetCenterPoint()).magnitude <= 0.75f);
             Assert.Single(Host.Fire(player, bow, arrow));
@@ -44,11 +50,7 @@ namespace AmmoVariants.Tests
             var arrow = Host.Ammo("ArrowBloodGoldYondu", 1);
             var round = Host.Fire(player, Host.Weapon(false), arrow).Single();
             var flight = round.GetComponent<YonduFlight>();
-            for (int step = 0; step < 1000 && Host.Field<bool>(flight, "finished") == false; step++)
-            {
-                Time.time += Time.fixedDeltaTime;
-                Host.Step(round);
-            }
+            Fly(round, flight, 1000);
             Assert.True((round.transform.position - player.GetCenterPoint()).magnitude <= 0.75f);
             Assert.Equal(100f - YonduFlight.MaxStrikes, arrow.m_durability);
             float fiveTurns = round.m_damage.GetTotalDamage() * (1f + 0.9f + 0.81f + 0.729f + 0.6561f);
