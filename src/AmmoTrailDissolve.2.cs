@@ -62,7 +62,7 @@ namespace AmmoVariants
             glow.alignment = LineAlignment.View;
             glow.startWidth = trail.startWidth;
             glow.endWidth = trail.endWidth;
-            glow.sharedMaterial = energy ? trail.sharedMaterial : AmmoPalette.DarkMaterial();
+            glow.sharedMaterial = trail.sharedMaterial;
             glow.colorGradient = gradient;
             glow.shadowCastingMode = Rendering.ShadowCastingMode.Off;
             glow.receiveShadows = false;

@@ -102,7 +102,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
         glow = glowObject.AddComponent<LineRenderer>();
         glow.useWorldSpace = true; glow.alignment = LineAlignment.View;
         glow.startWidth = trail.startWidth; glow.endWidth = trail.endWidth;
-        glow.sharedMaterial = energy ? trail.sharedMaterial : AmmoPalette.DarkMaterial();
+        glow.sharedMaterial = trail.sharedMaterial;
         glow.colorGradient = gradient;
         glow.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         glow.receiveShadows = false;

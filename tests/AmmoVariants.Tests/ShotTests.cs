@@ -192,6 +192,9 @@ namespace AmmoVariants.Tests
                 shot.Setup(null, Vector3.forward * 50f, -1f, new HitData(), null, bolt);
                 var trail = Host.Field<TrailRenderer>(shot.GetComponent<AmmoBallistaTrail>(), "trail");
                 Assert.Equal(0.6f, trail.startColor.a, 3);
+                // Bright tints glow in the trail's own material; only the dim blackmetal one is drawn dark.
+                var glow = Host.Field<LineRenderer>(trail.GetComponent<AmmoTrailDissolve>(), "glow");
+                Assert.Same(name == "TurretBolt" ? AmmoPalette.DarkMaterial() : trail.sharedMaterial, glow.sharedMaterial);
                 tints.Add(trail.startColor);
                 Assert.Equal(name, shot.GetComponent<ZNetView>().GetZDO().GetString("AmmoVariants_ballista_ammo".GetStableHashCode()));
             }
