@@ -538,7 +538,7 @@ namespace AmmoVariants
         {
             if (!States.TryGetValue(projectile, out var st))
             {
-                if (Plugin.LogCounters.Value && Items.KindOf(AmmoOf(projectile)) != Items.AmmoKind.None) Plugin.Log.LogWarning($"hit on {collider.name} without a shot state");
+                if (Plugin.LogCounters.Value && Items.KindOf(AmmoOf(projectile)) != Items.AmmoKind.None) Plugin.Log.LogWarning($"hit on {(collider != null ? collider.name : "nothing")} without a shot state");
                 return true;
             }
             HashSet<Collider> seen = HitList(projectile);
@@ -597,7 +597,7 @@ namespace AmmoVariants
         {
             if (!States.TryGetValue(projectile, out var st) || !st.Pierce || !st.NewHit) return;
             Character creature = CharacterOf(collider);
-            if (Plugin.LogCounters.Value) Plugin.Log.LogInfo($"pierce hit on {collider.name}, creature {creature != null}, passed {st.Passed}");
+            if (Plugin.LogCounters.Value) Plugin.Log.LogInfo($"pierce hit on {(collider != null ? collider.name : "nothing")}, creature {creature != null}, passed {st.Passed}");
             if (creature != null)
             {
                 st.Passed++;
