@@ -114,6 +114,7 @@ namespace AmmoVariants
             lightning.colorGradient = gradient;
             lightning.shadowCastingMode = Rendering.ShadowCastingMode.Off;
             lightning.receiveShadows = false;
+            lightning.positionCount = 0;
         }
 
         internal void Release()

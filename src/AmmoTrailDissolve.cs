@@ -173,6 +173,8 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
         lightning.colorGradient = gradient;
         lightning.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         lightning.receiveShadows = false;
+        // No points until Dissolve fills them, so nothing is drawn at the world origin meanwhile.
+        lightning.positionCount = 0;
     }
 
     /// <summary>
