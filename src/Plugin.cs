@@ -24,9 +24,9 @@ namespace AmmoVariants
     /// </summary>
     [BepInPlugin(ModGuid, ModName, ModVersion)]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    [BepInDependency("com.example.bowsecondarymultishot", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Shots.BsmGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("Searica.Valheim.ProjectileTweaks", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("ishid4.mods.betterarchery", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(AmmoCompatibility.BetterArcheryGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public class Plugin : BaseUnityPlugin
     {
@@ -72,7 +72,7 @@ namespace AmmoVariants
         internal static ConfigEntry<float> FiringSoundVolume;
         internal static ConfigEntry<float> NativeReleaseVolume;
         internal static ConfigEntry<float> EnergyEnemyRadius;
-        internal static ConfigEntry<float> YonduTestDurability;
+        internal static ConfigEntry<float> YonduDurability;
         internal static ConfigEntry<int> RecipeEnergyEitr;
         internal static ConfigEntry<int> RecipeEnergyBase;
         internal static ConfigEntry<int> RecipeEnergyYield;
@@ -139,7 +139,7 @@ namespace AmmoVariants
             // True only when a config file already exists and its text contains the marker
             // "v0.1.0"; a missing file gives false. It is read before anything is bound this run,
             // so it sees the file as it stood on disk.
-            bool freshConfig = File.Exists(Config.ConfigFilePath) && File.ReadAllText(Config.ConfigFilePath).Contains("v0.1.0");
+            bool oldConfig = File.Exists(Config.ConfigFilePath) && File.ReadAllText(Config.ConfigFilePath).Contains("v0.1.0");
             Instance = this;
             Log = Logger;
 
@@ -235,7 +235,7 @@ namespace AmmoVariants
             // A Color entry has no value range, so any colour the file parses is accepted.
             EnergyColor = Config.Bind("Energy", "Color", new Color(0.78f, 0.92f, 1.0f, 0.55f), new ConfigDescription(
                 "Tint of the energy bolt and arrow, pale blue-white and translucent.", null, synced));
-            YonduTestDurability = Config.Bind("Yondu", "Durability", 100f, new ConfigDescription(
+            YonduDurability = Config.Bind("Yondu", "Durability", 100f, new ConfigDescription(
                 "Durability of the Yondu arrow; each guided strike wears one point.", new AcceptableValueRange<float>(1f, 1000f), synced));
 
             // Impact shares scale with the shot's damage as fired, while the blast shares below
@@ -403,7 +403,7 @@ namespace AmmoVariants
             // anything a player changed stays: a ScatterYield of 20 becomes 10, but 15 is kept.
             // This must come after the binds above, because the entries have to exist, and
             // Config.Save writes the new values back at once.
-            if (freshConfig)
+            if (oldConfig)
             {
                 if (ScatterShareBow.Value == 0.15f) { ScatterShareBow.Value = 0.3f; }
                 if (ScatterConeHalfAngle.Value == 8f) { ScatterConeHalfAngle.Value = 6f; }
