@@ -50,7 +50,7 @@ namespace AmmoVariants
     }
 
     [HarmonyPatch(typeof(Projectile), nameof(Projectile.Setup))]
-    [HarmonyAfter("com.example.bowsecondarymultishot")]
+    [HarmonyAfter(Shots.BsmGuid)]
     [HarmonyPriority(Priority.Last)]
     internal static class ProjectileSetupPatch
     {
@@ -59,7 +59,7 @@ namespace AmmoVariants
             Shots.OnSetup(__instance, ammo, item);
             AmmoBallistaTrail.Attach(__instance, ammo);
             // A Yondu round claims the booking its burst's attack made in UseAmmo.
-            __instance.GetComponent<YonduFlight>()?.Begin(owner as Player, Shots.BurstAttack, velocity, Shots.burstDraw);
+            __instance.GetComponent<YonduFlight>()?.Begin(owner as Player, Shots.BurstAttack, velocity, Shots.BurstDraw);
         }
     }
 

@@ -163,7 +163,7 @@ namespace AmmoVariants
 
         /// <summary>
         /// Call before a burst spawns its projectiles and pair it with EndBurst afterwards. OnSetup
-        /// reads FiringSecondary, burstSoundPending and burstDraw in between.
+        /// reads FiringSecondary, burstSoundPending and BurstDraw in between.
         /// </summary>
         internal static void BeginBurst(Attack attack)
         {
@@ -174,7 +174,7 @@ namespace AmmoVariants
             burstSoundPending = true;
             // Non-drawn attacks count as full draw (1). Explosive blast damage scales with this
             // value.
-            burstDraw = attack.m_bowDraw ? DrawRef(attack) : 1f;
+            BurstDraw = attack.m_bowDraw ? DrawRef(attack) : 1f;
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace AmmoVariants
             FiringSecondary = false;
             BurstAttack = null;
             burstSoundPending = false;
-            burstDraw = 1f;
+            BurstDraw = 1f;
         }
 
         /// <summary>
@@ -466,8 +466,8 @@ namespace AmmoVariants
                     // Blast damage is fixed here from the draw at burst start and stored for the
                     // explosion. The impact damage on the projectile is computed separately.
                     st.BlastDamage = ratio > 0f
-                        ? Scaled(BlastBase(shot), ratio * Explosive.FullDrawFactor(burstDraw))
-                        : Explosive.BlastDamage(Scaled(fired, Explosive.FullDrawFactor(burstDraw)),
+                        ? Scaled(BlastBase(shot), ratio * Explosive.FullDrawFactor(BurstDraw))
+                        : Explosive.BlastDamage(Scaled(fired, Explosive.FullDrawFactor(BurstDraw)),
                             Plugin.ExplosiveBlastBluntShare.Value, Plugin.ExplosiveBlastFireShare.Value,
                             Plugin.ExplosiveBlastChopShare.Value, Plugin.ExplosiveBlastPickaxeShare.Value);
                     projectile.m_damage = ratio > 0f ? Scaled(PerProjectile(kind, shot, st.Bolt), ratio)
@@ -475,7 +475,7 @@ namespace AmmoVariants
                             Plugin.ExplosiveImpactFireShare.Value, Plugin.ExplosiveImpactToolShare.Value);
                     // The projectile stays 2 seconds longer than the fuse, so the fuse can run out
                     // while it is stuck.
-                    projectile.m_stayTTL = Plugin.ExplosiveFuse.Value + 2f;
+                    projectile.m_stayTTL = Plugin.ExplosiveFuse.Value + Explosive.StayAfterFuse;
                     // The speed factor is chosen by kind: bolt, then early arrow, then plains
                     // arrow, then any other arrow.
                     Vel(projectile) = Vel(projectile) * (st.Bolt ? Plugin.ExplosiveBoltSpeedFactor.Value
@@ -483,7 +483,7 @@ namespace AmmoVariants
                         : st.Tier != null && st.Tier.Plains ? Plugin.ExplosivePlainsArrowSpeedFactor.Value
                         : Plugin.ExplosiveArrowSpeedFactor.Value);
                     projectile.m_gravity = st.Bolt ? Plugin.ExplosiveBoltGravity.Value : Plugin.ExplosiveArrowGravity.Value;
-                    if (Plugin.LogCounters.Value) Plugin.Log.LogInfo($"explosive setup {(st.Tier != null && st.Tier.Early ? "early " : st.Tier != null && st.Tier.Plains ? "plains " : "")}{(st.Bolt ? "bolt" : "arrow")}, draw {burstDraw:F2}, speed {Vel(projectile).magnitude:F1} m/s, gravity {projectile.m_gravity:F1}, blast [{Describe(st.BlastDamage)}]");
+                    if (Plugin.LogCounters.Value) Plugin.Log.LogInfo($"explosive setup {(st.Tier != null && st.Tier.Early ? "early " : st.Tier != null && st.Tier.Plains ? "plains " : "")}{(st.Bolt ? "bolt" : "arrow")}, draw {BurstDraw:F2}, speed {Vel(projectile).magnitude:F1} m/s, gravity {projectile.m_gravity:F1}, blast [{Describe(st.BlastDamage)}]");
                     break;
                 case Items.AmmoKind.Piercing:
                     // Piercing applies only when the multishot plugin doesn't already pierce
@@ -522,7 +522,7 @@ namespace AmmoVariants
                 if (sound >= 2 && st.Tier != null && st.Tier.Early) sound += 2;
                 else if (sound >= 2 && st.Tier != null && st.Tier.Plains) sound += 4;
                 zview.GetZDO().Set(SoundKey, sound);
-                if (sound >= 2) zview.GetZDO().Set("AmmoVariants.Sound.Origin", st.Origin);
+                if (sound >= 2) zview.GetZDO().Set(SoundKey + ".Origin", st.Origin);
                 // The owner plays the cue at once and marks the flight as played.
                 if (sound >= 2) { AmmoAssets.Play(sound, st.Origin); var flight = projectile.GetComponent<AmmoFlight>(); if (flight != null) flight.Played(); }
             }
@@ -644,7 +644,6 @@ namespace AmmoVariants
             if (st.Kind != Items.AmmoKind.Energy) return;
             if (EnergyEnded(Vector3.Distance(projectile.transform.position, st.Origin), Plugin.EnergyRange.Value))
             {
-                // Leave a tiny lifetime so the projectile ends on its own.
                 projectile.GetComponent<AmmoTrailLifetime>()?.Detach();
                 // A tiny positive lifetime, so the projectile expires through the game's own
                 // lifetime check.
@@ -973,7 +972,7 @@ namespace AmmoVariants
         /// Draw fraction of the current burst, set by BeginBurst and reset to full draw by
         /// EndBurst.
         /// </summary>
-        internal static float burstDraw = 1f;
+        internal static float BurstDraw = 1f;
         /// <summary>The attack whose burst is firing, for the Yondu round to claim its booking.</summary>
         internal static Attack BurstAttack;
         static readonly AccessTools.FieldRef<Humanoid, bool> SecondaryRef = AccessTools.FieldRefAccess<Humanoid, bool>("m_currentAttackIsSecondary");
