@@ -99,7 +99,7 @@ namespace AmmoVariants
         private static readonly Color GoldEnd = new Color(1f, 0.5f, 0.1f, 0f);
         private const float MarkerSize = 0.04f;
         private const float MarkerOpacity = 0.4f;
-        private static readonly Color DotGreen = new Color(1f, 0.82f, 0.35f, 1f);
+        private static readonly Color DotGold = new Color(1f, 0.82f, 0.35f, 1f);
         private static readonly Color DotRed = new Color(1f, 0.15f, 0.15f, 1f);
         private static readonly Color DotBlue = new Color(0.2f, 0.5f, 1f, 1f);
         private static readonly Color ScatterTrailStart = new Color(1f, 0.15f, 0.15f, 0.85f);
@@ -139,27 +139,27 @@ namespace AmmoVariants
             if (ObjectDB.instance == null) return;
             // Counts a recipe name as an item when stripping the Recipe_ prefix leaves a name the
             // database knows as an item prefab.
-            bool Recipe(string r) => ObjectDB.instance.GetItemPrefab(r.Replace("Recipe_", ""))
+            bool HasItem(string r) => ObjectDB.instance.GetItemPrefab(r.Replace("Recipe_", ""))
                 != null;
             // Counts a recipe name as a recipe when a database recipe with exactly that name
             // exists.
-            bool Combination(string r) => ObjectDB.instance.m_recipes.Any(x => x != null && x.name == r);
-            int recipes = Recipes.Count(Recipe);
-            int combinations = Recipes.Count(Combination);
+            bool HasRecipe(string r) => ObjectDB.instance.m_recipes.Any(x => x != null && x.name == r);
+            int items = Recipes.Count(HasItem);
+            int recipes = Recipes.Count(HasRecipe);
             int baseVariants = BoltBases.Length + ArrowBases.Length;
             // Expected total worked through: 6 bolts plus 13 arrows give 19 bases, times two kinds
             // is 38, plus 4 energy, 6 explosive and the one Yondu arrow makes 49.
             int expected = baseVariants * 2 + EnergyBases.Length + ExplosiveBases.Length + 1;
             // network registration success, every registered projectile instance
-            int transmitting = ScatterProjectiles.Concat(PiercingProjectiles).Concat(EnergyProjectiles)
+            int networked = ScatterProjectiles.Concat(PiercingProjectiles).Concat(EnergyProjectiles)
                 .Concat(ExplosiveProjectiles).Concat(YonduProjectiles)
                 .Count(p => ZNetScene.instance != null && ZNetScene.instance.GetPrefab(p.name) == p);
             // The summary line depends on a setting, but the error below is logged whenever any of
             // the three counts differs from the expected one.
             if (Plugin.LogCounters.Value)
-                Plugin.Log.LogInfo($"ammo registration expected {expected}, items {recipes}, recipes {combinations}, " +
-                    $"network projectiles {transmitting}");
-            if (recipes != expected || combinations != expected || transmitting != expected)
+                Plugin.Log.LogInfo($"ammo registration expected {expected}, items {items}, recipes {recipes}, " +
+                    $"network projectiles {networked}");
+            if (items != expected || recipes != expected || networked != expected)
                 Plugin.Log.LogError("ammo registration incomplete, check the item, recipe and projectile warnings above");
             // Names each tracked recipe that has no recipe of that name in the database.
             foreach (string recipe in Recipes.Where(r => !ObjectDB.instance.m_recipes.Any(x => x != null && x.name == r)))
@@ -187,7 +187,7 @@ namespace AmmoVariants
             foreach (string baseName in EnergyBases) RegisterEnergy(baseName);
             // ArrowBloodGold already got an Energy variant in the loop above; this second call
             // builds the separate Yondu arrow from the same base.
-            RegisterEnergy("ArrowBloodGold", true);
+            RegisterEnergy(YonduFlight.BaseItem, true);
             // Explosion prefabs are registered before the explosive projectiles are built.
             Explosive.RegisterBlasts();
             foreach (string baseName in ExplosiveBases) RegisterExplosive(baseName);
@@ -215,7 +215,7 @@ namespace AmmoVariants
             var tier = Explosive.Tiers[baseName];
             bool bolt = tier.Bolt;
             var projectile = PrefabManager.Instance.CreateClonedPrefab($"{name}Projectile", baseProjectile);
-            if (bolt) Lengthen(projectile, 1.2f);
+            if (bolt) Lengthen(projectile, Explosive.BoltBodyLength);
             Explosive.Decorate(projectile, tier);
             ExplosiveProjectiles.Add(projectile);
             // Models are sized from the depth of the untouched base projectile, not the possibly
@@ -270,9 +270,9 @@ namespace AmmoVariants
                 // in trail settings.
                 ConfigureScatter(projectile);
                 ScatterProjectiles.Add(projectile);
-                var scattertrail = AmmoPalette.Lifted(AmmoPalette.ColorOf(projectile));
-                scattertrail.a = 0.6f;
-                if (AmmoTrailSettings.Scatter) AddTrail(projectile, scattertrail, new Color(scattertrail.r, scattertrail.g, scattertrail.b, 0f), ScatterTrailWidth, ScatterTrailSeconds);
+                var scatterTrail = AmmoPalette.Lifted(AmmoPalette.ColorOf(projectile));
+                scatterTrail.a = AmmoTrailSettings.ScatterOpacity;
+                if (AmmoTrailSettings.Scatter) AddTrail(projectile, scatterTrail, new Color(scatterTrail.r, scatterTrail.g, scatterTrail.b, 0f), ScatterTrailWidth, ScatterTrailSeconds);
                 AddDot(projectile, AmmoPalette.ColorOf(projectile), MarkerSize);
                 projectile.AddComponent<AmmoScatterBody>();
             }
@@ -280,17 +280,17 @@ namespace AmmoVariants
             {
                 // Piercing is no longer limited to stopping on terrain and stays after hitting
                 // dynamic objects; its trail alpha is 0.7 times 0.65, about 0.46, fading to 0.
-                var hit = projectile.GetComponent<Projectile>();
-                hit.m_onlyStopOnTerrain = false;
-                hit.m_stayAfterHitDynamic = true;
+                var flight = projectile.GetComponent<Projectile>();
+                flight.m_onlyStopOnTerrain = false;
+                flight.m_stayAfterHitDynamic = true;
                 PiercingProjectiles.Add(projectile);
-                var piercetrail = AmmoPalette.ColorOf(projectile);
-                piercetrail.a = 0.7f * 0.65f;
+                var pierceTrail = AmmoPalette.ColorOf(projectile);
+                pierceTrail.a = 0.7f * AmmoPalette.PiercingOpacity;
                 // The glow trail starts disabled, and AmmoTrailLifetime is added only together
                 // with it.
                 if (AmmoTrailSettings.Piercing)
                 {
-                    AddTrail(projectile, piercetrail, new Color(piercetrail.r, piercetrail.g, piercetrail.b, 0f), PiercingTrailWidth, PiercingTrailSeconds, true);
+                    AddTrail(projectile, pierceTrail, new Color(pierceTrail.r, pierceTrail.g, pierceTrail.b, 0f), PiercingTrailWidth, PiercingTrailSeconds, true);
                     projectile.AddComponent<AmmoTrailLifetime>();
                 }
                 AddDot(projectile, AmmoPalette.ColorOf(projectile), MarkerSize);
@@ -329,7 +329,7 @@ namespace AmmoVariants
         {
             // The Yondu arrow has a fixed name so it does not clash with ArrowBloodGoldEnergy
             // built from the same base.
-            string name = yondu ? "ArrowBloodGoldYondu" : baseName + "Energy";
+            string name = yondu ? YonduFlight.ItemName : baseName + "Energy";
             var baseAmmo = PrefabManager.Instance.GetPrefab(baseName);
             if (baseAmmo == null) { Plugin.Log.LogWarning($"missing vanilla ammo {baseName}, {name} not added"); return; }
             var shared = baseAmmo.GetComponent<ItemDrop>().m_itemData.m_shared;
@@ -337,7 +337,7 @@ namespace AmmoVariants
             if (baseProjectile == null) { Plugin.Log.LogWarning($"{baseName} has no projectile, {name} not added"); return; }
 
             var projectile = PrefabManager.Instance.CreateClonedPrefab($"{name}Projectile", baseProjectile);
-            var hit = projectile.GetComponent<Projectile>();
+            var flight = projectile.GetComponent<Projectile>();
             // Yondu hides inherited visuals, is lengthened by 1.25 and flies with YonduFlight;
             // energy shots get zero gravity, stay after dynamic hits and receive AmmoFlight
             // further down.
@@ -345,14 +345,14 @@ namespace AmmoVariants
             {
                 YonduProjectiles.Add(projectile);
                 AmmoVisuals.SuppressInherited(projectile);
-                Lengthen(projectile, 1.25f);
+                Lengthen(projectile, YonduFlight.BodyLength);
                 projectile.AddComponent<YonduFlight>();
             }
             else
             {
                 projectile.AddComponent<AmmoNativeEffects>().Prepare(1f);
-                hit.m_gravity = 0f; // straight shot
-                hit.m_stayAfterHitDynamic = true;
+                flight.m_gravity = 0f; // straight shot
+                flight.m_stayAfterHitDynamic = true;
                 EnergyProjectiles.Add(projectile);
             }
             // Retextures solid meshes only; particle and trail renderers keep their materials.
@@ -361,12 +361,11 @@ namespace AmmoVariants
                 if (r is ParticleSystemRenderer || r is TrailRenderer) continue;
                 if (yondu)
                 {
-                    var yellow = AmmoAssets.YonduAlbedo;
                     // Yondu replaces shared materials with copies carrying the Yondu texture in
                     // white, while energy rebuilds per-renderer materials with the trail shader
                     // tinted by the configured colour.
                     r.sharedMaterials = r.sharedMaterials
-                        .Select(m => new Material(m) { mainTexture = yellow, color = Color.white }).ToArray();
+                        .Select(m => new Material(m) { mainTexture = AmmoAssets.YonduAlbedo, color = Color.white }).ToArray();
                 }
                 else r.materials = r.materials.Select(m => Tinted(m, Plugin.EnergyColor.Value)).ToArray();
             }
@@ -387,10 +386,7 @@ namespace AmmoVariants
             }
             // The marker colour tells the two apart: red for Yondu, blue for energy.
             AddDot(projectile, yondu ? DotRed : DotBlue, MarkerSize);
-            {
-                var bounds = AmmoModels.BoundsOf(baseProjectile);
-                AmmoModels.Decorate(projectile, yondu ? "Yondu" : "Energy", bounds.size.z);
-            }
+            AmmoModels.Decorate(projectile, yondu ? "Yondu" : "Energy", AmmoModels.BoundsOf(baseProjectile).size.z);
             // Yondu already carries YonduFlight, so only energy shots get AmmoFlight.
             if (!yondu) projectile.AddComponent<AmmoFlight>();
             PrefabManager.Instance.AddPrefab(projectile);
@@ -421,7 +417,7 @@ namespace AmmoVariants
             // pierce. Yondu ignores the base and deals a flat 90 pierce.
             float pierce = shared.m_damages.m_pierce;
             itemShared.m_damages = yondu
-                ? new HitData.DamageTypes { m_pierce = 90f }
+                ? new HitData.DamageTypes { m_pierce = YonduFlight.BasePierce }
                 : new HitData.DamageTypes
                 {
                     m_lightning = pierce * Plugin.EnergyLightningShare.Value,
@@ -449,7 +445,7 @@ namespace AmmoVariants
                     RegisterRecipe(baseName, kind);
             foreach (string baseName in EnergyBases) RegisterRecipe(baseName, "Energy");
             // Yondu goes through RegisterRecipe, which swaps in the fixed YonduRecipe parts.
-            RegisterRecipe("ArrowBloodGold", "Yondu");
+            RegisterRecipe(YonduFlight.BaseItem, "Yondu");
             foreach (string baseName in ExplosiveBases) RegisterExplosiveRecipe(baseName);
         }
 
@@ -576,7 +572,7 @@ namespace AmmoVariants
             recipe.m_craftingStation = station;
             recipe.m_minStationLevel = original.m_minStationLevel;
             // Yondu always yields one; other kinds take their yield from settings.
-            recipe.m_amount = yondu ? 1
+            recipe.m_amount = yondu ? YonduFlight.ItemCount
                 : energy ? Plugin.RecipeEnergyYield.Value
                 : kind == "Scatter" ? Plugin.RecipeScatterYield.Value : Plugin.RecipePierceYield.Value;
             // Two-entry order differs by kind: energy lists eitr then base ammo, while Scatter and
@@ -654,7 +650,7 @@ namespace AmmoVariants
                 // Glow trails start switched off.
                 trail.emitting = false;
                 trail.enabled = false;
-                trail.minVertexDistance = 0.02f;
+                trail.minVertexDistance = AmmoVisuals.MinimumDistance;
                 trail.alignment = LineAlignment.View;
                 trail.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 trail.receiveShadows = false;
@@ -666,10 +662,10 @@ namespace AmmoVariants
                 // of the length, then fades to the end alpha, for example 0.6 to 0 for scatter.
                 trail.material = new Material(AmmoAssets.TrailShader);
                 trail.material.color = Color.white;
-                trail.endWidth = width * 0.5f;
+                trail.endWidth = width * AmmoTrailSettings.ScatterTaper;
                 var gradient = new Gradient();
                 gradient.SetKeys(new[] { new GradientColorKey(start, 0f), new GradientColorKey(start, 1f) },
-                    new[] { new GradientAlphaKey(start.a, 0f), new GradientAlphaKey(start.a, 0.7f),
+                    new[] { new GradientAlphaKey(start.a, 0f), new GradientAlphaKey(start.a, AmmoTrailSettings.ScatterHoldShare),
                         new GradientAlphaKey(end.a, 1f) });
                 trail.colorGradient = gradient;
             }
@@ -727,7 +723,7 @@ namespace AmmoVariants
                 // are fixed.
                 if (recipe == null || !Recipes.Contains(recipe.name)) continue;
                 string output = recipe.name.Substring("Recipe_".Length);
-                if (output == "ArrowBloodGoldYondu") continue;
+                if (output == YonduFlight.ItemName) continue;
                 if (output.EndsWith("Explosive"))
                 {
                     // The tier is found by stripping the Explosive suffix; amounts are written by
