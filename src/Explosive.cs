@@ -277,8 +277,8 @@ namespace AmmoVariants
             var source = PrefabManager.Instance.GetPrefab(CoreSource);
             var mesh = source?.GetComponentsInChildren<MeshFilter>(true)
                 .FirstOrDefault(f => f.name == "core" && f.sharedMesh != null);
-            var stick = mesh?.GetComponent<MeshRenderer>();
-            if (mesh == null || stick == null)
+            var coreRenderer = mesh?.GetComponent<MeshRenderer>();
+            if (mesh == null || coreRenderer == null)
             {
                 Plugin.Log.LogWarning("missing game core model SurtlingCore, explosive ammo keeps the plain shaft");
                 return null;
@@ -295,7 +295,7 @@ namespace AmmoVariants
             var position = new Vector3(body.center.x, body.center.y, body.max.z - back);
             charge.transform.localPosition = position - turned.center;
             charge.AddComponent<MeshFilter>().sharedMesh = mesh.sharedMesh;
-            charge.AddComponent<MeshRenderer>().sharedMaterials = stick.sharedMaterials;
+            charge.AddComponent<MeshRenderer>().sharedMaterials = coreRenderer.sharedMaterials;
             // The surtling core's own light is copied beside it.
             var glow = source.GetComponentsInChildren<Light>(true).FirstOrDefault();
             if (glow != null)
@@ -303,15 +303,15 @@ namespace AmmoVariants
                 // The copy keeps the source's local values until they are overwritten: its scripts
                 // are stripped, it is moved to the core's centre, its scale is reset to 1 and its
                 // range is halved.
-                var core = UnityEngine.Object.Instantiate(glow.gameObject, projectile.transform, false);
-                core.name = "AmmoChargeGlow";
-                foreach (var behaviour in core.GetComponentsInChildren<MonoBehaviour>(true))
+                var glowCopy = UnityEngine.Object.Instantiate(glow.gameObject, projectile.transform, false);
+                glowCopy.name = "AmmoChargeGlow";
+                foreach (var behaviour in glowCopy.GetComponentsInChildren<MonoBehaviour>(true))
                 {
                     UnityEngine.Object.DestroyImmediate(behaviour);
                 }
-                core.transform.localPosition = position;
-                core.transform.localScale = Vector3.one;
-                foreach (var light in core.GetComponentsInChildren<Light>(true))
+                glowCopy.transform.localPosition = position;
+                glowCopy.transform.localScale = Vector3.one;
+                foreach (var light in glowCopy.GetComponentsInChildren<Light>(true))
                 {
                     light.range *= CoreLightRange;
                 }
@@ -363,13 +363,13 @@ namespace AmmoVariants
                 var mesh = hull.sharedMesh;
                 // Maps hull mesh points into projectile space; the loop keeps the largest z, which
                 // is the hull's front.
-                var blastToPart = projectile.transform.worldToLocalMatrix * hull.transform.localToWorldMatrix;
+                var toShaft = projectile.transform.worldToLocalMatrix * hull.transform.localToWorldMatrix;
                 var frontOfHull = float.MinValue;
                 var b = mesh.bounds;
                 for (var i = 0; i < 8; i++)
                 {
                     var corner = new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
-                    frontOfHull = Mathf.Max(frontOfHull, blastToPart.MultiplyPoint3x4(corner).z);
+                    frontOfHull = Mathf.Max(frontOfHull, toShaft.MultiplyPoint3x4(corner).z);
                 }
                 // With the charge's rear at 0.6, a hull whose front is at 0.4 lies below 0.6 -
                 // 0.18 = 0.42, so it gets no layers.
@@ -377,23 +377,23 @@ namespace AmmoVariants
                 {
                     continue;
                 }
-                var row2 = blastToPart.GetRow(2);
+                var row2 = toShaft.GetRow(2);
                 // Row 2 yields a vertex's projectile-space z; taking coreZ off its w measures z
                 // from the charge's rear, so a vertex at 0.5 with coreZ 0.6 reads -0.1.
                 row2.w -= coreZ;
                 // Two layers go on each hull, heat and then soot. Both are children of the hull
                 // sharing its mesh, so they overlay it exactly.
-                foreach (var shaderKind in new[] { AmmoAssets.HeatShader, AmmoAssets.SootShader })
+                foreach (var shader in new[] { AmmoAssets.HeatShader, AmmoAssets.SootShader })
                 {
-                    var layer = new GameObject(shaderKind == AmmoAssets.HeatShader ? "AmmoHeat" : "AmmoSoot");
+                    var layer = new GameObject(shader == AmmoAssets.HeatShader ? "AmmoHeat" : "AmmoSoot");
                     layer.transform.SetParent(hull.transform, false);
                     layer.AddComponent<MeshFilter>().sharedMesh = mesh;
                     var renderer = layer.AddComponent<MeshRenderer>();
                     // The overlays cast no shadows, so the shaft's shadow is not drawn again.
                     renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                    var material = new Material(shaderKind) { name = "AmmoVariants_" + layer.name };
-                    material.SetVector("_HeatRow0", blastToPart.GetRow(0));
-                    material.SetVector("_HeatRow1", blastToPart.GetRow(1));
+                    var material = new Material(shader) { name = "AmmoVariants_" + layer.name };
+                    material.SetVector("_HeatRow0", toShaft.GetRow(0));
+                    material.SetVector("_HeatRow1", toShaft.GetRow(1));
                     material.SetVector("_HeatRow2", row2);
                     material.SetVector("_HeatZones", HeatZones);
                     material.SetFloat("_HeatSeed", seed);
@@ -432,7 +432,7 @@ namespace AmmoVariants
             // Each point is a share of the fin's length along the shaft (x) and of its height out
             // from the shaft (y); the root edge sits at 0.1 of the height, and the outer edge runs
             // from -0.08 to 0.55 of the length.
-            var feather = new[] { new Vector2(0.08f, FinLength), new Vector2(-0.08f, 1f), new Vector2(0.55f, 1f), new Vector2(1f, FinLength) };
+            var feather = new[] { new Vector2(0.08f, 0.1f), new Vector2(-0.08f, 1f), new Vector2(0.55f, 1f), new Vector2(1f, 0.1f) };
             var vertices = new List<Vector3>();
             var triangles = new List<int>();
             // Four planes at every quarter turn of the shaft, each as its own front and back face.
@@ -503,7 +503,7 @@ namespace AmmoVariants
         // the shaft. Their scripts are stripped.
         private static void Flames(GameObject projectile, Vector3 center, float scale)
         {
-            // A missing source skips every part, so found is 0 and the warning is logged.
+            // A missing source skips every part, so count is 0 and the warning is logged.
             var source = PrefabManager.Instance.GetPrefab(FlameSource);
             var count = 0;
             foreach (var name in FlameParts)
@@ -690,16 +690,16 @@ namespace AmmoVariants
             var instance = UnityEngine.Object.Instantiate(blast, position, Quaternion.identity);
             var aoe = instance.GetComponent<Aoe>();
             aoe.Setup(st.Owner, Vector3.zero, aoe.m_hitNoise, null, null, st.Ammo);
-            var cap = st.Tier.Early;
+            var early = st.Tier.Early;
             var plains = st.Tier.Plains;
             // Early takes precedence over Plains, as in RegisterBlasts, and the bolt or arrow flag
             // picks between each pair of settings.
-            var core = cap ? st.Bolt ? Plugin.ExplosiveEarlyBoltCoreRadius.Value : Plugin.ExplosiveEarlyArrowCoreRadius.Value
+            var core = early ? st.Bolt ? Plugin.ExplosiveEarlyBoltCoreRadius.Value : Plugin.ExplosiveEarlyArrowCoreRadius.Value
                 : plains ? st.Bolt ? Plugin.ExplosivePlainsBoltCoreRadius.Value : Plugin.ExplosivePlainsArrowCoreRadius.Value
                 : st.Bolt ? Plugin.ExplosiveBoltCoreRadius.Value : Plugin.ExplosiveArrowCoreRadius.Value;
             // The radius is never below the core radius; core 3 with a radius setting of 2 gives
             // 3, and Curve then clamps the edge to 0.98.
-            var radius = Mathf.Max(core, cap ? st.Bolt ? Plugin.ExplosiveEarlyBoltRadius.Value : Plugin.ExplosiveEarlyArrowRadius.Value
+            var radius = Mathf.Max(core, early ? st.Bolt ? Plugin.ExplosiveEarlyBoltRadius.Value : Plugin.ExplosiveEarlyArrowRadius.Value
                 : plains ? st.Bolt ? Plugin.ExplosivePlainsBoltRadius.Value : Plugin.ExplosivePlainsArrowRadius.Value
                 : st.Bolt ? Plugin.ExplosiveBoltRadius.Value : Plugin.ExplosiveArrowRadius.Value);
             aoe.m_radius = radius;
@@ -709,19 +709,19 @@ namespace AmmoVariants
             aoe.m_attackForce = st.Bolt ? Plugin.ExplosiveBoltPush.Value : Plugin.ExplosiveArrowPush.Value;
             // The pickaxe tier is only the default here; AllowHit swaps in the axe tier for wood
             // before each hit.
-            aoe.m_toolTier = cap
+            aoe.m_toolTier = early
                 ? Plugin.ExplosiveEarlyPickaxeTier.Value
                 : plains ? Plugin.ExplosivePlainsPickaxeTier.Value : Plugin.ExplosivePickaxeTier.Value;
             var carrier = instance.GetComponent<AmmoExplosiveBlast>();
             carrier.Core = core;
-            carrier.AxeTier = cap ? Plugin.ExplosiveEarlyAxeTier.Value : plains ? Plugin.ExplosivePlainsAxeTier.Value : Plugin.ExplosiveAxeTier.Value;
+            carrier.AxeTier = early ? Plugin.ExplosiveEarlyAxeTier.Value : plains ? Plugin.ExplosivePlainsAxeTier.Value : Plugin.ExplosiveAxeTier.Value;
             carrier.PickaxeTier = aoe.m_toolTier;
             // Checked once at the blast's centre: if it lies in a workbench's range, every hit on
             // a non-character from this blast is skipped, even beyond that range.
             carrier.Protected = Plugin.ExplosiveBaseProtection.Value && CraftingStation.HaveBuildStationInRange(WorkbenchName, position) != null;
             if (Plugin.LogCounters.Value)
             {
-                Plugin.Log.LogInfo($"explosive blast {(cap ? "early " : plains ? "plains " : "")}{(st.Bolt ? "bolt" : "arrow")} at {position.ToString("F1")}, core {core:F1} m, radius {radius:F1} m, workbench protected {carrier.Protected} [{Shots.Describe(st.BlastDamage)}]");
+                Plugin.Log.LogInfo($"explosive blast {(early ? "early " : plains ? "plains " : "")}{(st.Bolt ? "bolt" : "arrow")} at {position.ToString("F1")}, core {core:F1} m, radius {radius:F1} m, workbench protected {carrier.Protected} [{Shots.Describe(st.BlastDamage)}]");
             }
         }
 
