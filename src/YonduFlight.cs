@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using Jotunn.Managers;
 using HarmonyLib;
@@ -21,7 +22,7 @@ namespace AmmoVariants
         internal const string ItemName = "ArrowBloodGoldYondu";
         internal const int ItemCount = 1;
         internal const float BodyLength = 1.25f;
-        internal static float MaxDurability => Plugin.YonduTestDurability.Value;
+        internal static float MaxDurability => Plugin.YonduDurability.Value;
         internal static readonly Color StreakColor = new Color(1f, 0.06f, 0.10f, 0.85f);
         internal static readonly Color RibbonColor = new Color(1f, 0.19f, 0.23f, 0.75f);
         internal const float LaunchSeconds = 0.5f;
@@ -101,43 +102,43 @@ namespace AmmoVariants
         /// </summary>
         internal static float GuidedDamageShare(int previousHits) =>
             (float)Math.Pow(RepeatDamageFactor, previousHits);
-        internal static System.Collections.Generic.IEnumerable<CodeInstruction> GuardAmmo(
-            System.Collections.Generic.IEnumerable<CodeInstruction> instructions,
-            System.Reflection.Emit.ILGenerator generator)
+        internal static IEnumerable<CodeInstruction> GuardAmmo(
+            IEnumerable<CodeInstruction> instructions,
+            ILGenerator generator)
         {
-            var code = new System.Collections.Generic.List<CodeInstruction>(instructions);
+            var code = new List<CodeInstruction>(instructions);
             var itemType = AccessTools.Field(typeof(ItemDrop.ItemData.SharedData), nameof(ItemDrop.ItemData.SharedData.m_itemType));
             // The first load of the item-type field marks where consumption starts. The three
             // instructions before it must load the by-ref ammo argument, or the patch throws
             // instead of applying wrongly.
-            int consumptionKind = code.FindIndex(instruction => instruction.LoadsField(itemType));
-            if (consumptionKind < 3 || code[consumptionKind - 3].opcode != System.Reflection.Emit.OpCodes.Ldarg_1
-                || code[consumptionKind - 2].opcode != System.Reflection.Emit.OpCodes.Ldind_Ref)
-                throw new System.InvalidOperationException("yondu ammo consumption guard could not find the selected ammo");
+            int itemTypeLoad = code.FindIndex(instruction => instruction.LoadsField(itemType));
+            if (itemTypeLoad < 3 || code[itemTypeLoad - 3].opcode != OpCodes.Ldarg_1
+                || code[itemTypeLoad - 2].opcode != OpCodes.Ldind_Ref)
+                throw new InvalidOperationException("yondu ammo consumption guard could not find the selected ammo");
 
-            var load = code[consumptionKind - 3];
-            var destroy = generator.DefineLabel();
+            var load = code[itemTypeLoad - 3];
+            var consume = generator.DefineLabel();
             // Labels move to the new first instruction, so existing jumps to this point also run
             // the check.
-            var serial = new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1).MoveLabelsFrom(load);
+            var check = new CodeInstruction(OpCodes.Ldarg_1).MoveLabelsFrom(load);
             // A non-reusable item branches to the original load and follows the untouched
             // consumption code.
-            load.labels.Add(destroy);
+            load.labels.Add(consume);
             // A reusable item returns Reserve's result right away and skips the consumption code
             // entirely, so the arrow stays in the inventory.
-            code.InsertRange(consumptionKind - 3, new[]
+            code.InsertRange(itemTypeLoad - 3, new[]
             {
-                serial,
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Ldind_Ref),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Call,
+                check,
+                new CodeInstruction(OpCodes.Ldind_Ref),
+                new CodeInstruction(OpCodes.Call,
                     AccessTools.Method(typeof(YonduFlight), nameof(IsReusableAmmo))),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Brfalse, destroy),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Ldind_Ref),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Call,
+                new CodeInstruction(OpCodes.Brfalse, consume),
+                new CodeInstruction(OpCodes.Ldarg_0),
+                new CodeInstruction(OpCodes.Ldarg_1),
+                new CodeInstruction(OpCodes.Ldind_Ref),
+                new CodeInstruction(OpCodes.Call,
                     AccessTools.Method(typeof(YonduFlight), nameof(Reserve))),
-                new CodeInstruction(System.Reflection.Emit.OpCodes.Ret),
+                new CodeInstruction(OpCodes.Ret),
             });
             return code;
         }
@@ -148,11 +149,11 @@ namespace AmmoVariants
         {
             // Only players can reserve; any other attacker gets false.
             if (!(Attacker(attack) is Player player)) return false;
-            var value = Slots.GetValue(player, _ => new Slot());
-            if (!CanReserve(value.Round != null, value.Deadline, Time.time))
+            var booking = Slots.GetValue(player, _ => new Slot());
+            if (!CanReserve(booking.Round != null, booking.Deadline, Time.time))
             {
                 player.Message(MessageHud.MessageType.Center,
-                    value.Round != null ? "Yondu Arrow is still flying." : "Yondu Arrow is already being launched.");
+                    booking.Round != null ? "Yondu Arrow is still flying." : "Yondu Arrow is already being launched.");
                 return false;
             }
             // The same durability threshold of 1 is checked again by HasUsableArrow during flight.
@@ -166,9 +167,9 @@ namespace AmmoVariants
             }
             // The ten-second window lets Begin find this booking; once it passes, an unused
             // booking no longer blocks a new shot.
-            value.Deadline = Time.time + ReservationSeconds;
-            value.Reservation = attack;
-            value.Ammo = ammo;
+            booking.Deadline = Time.time + ReservationSeconds;
+            booking.Reservation = attack;
+            booking.Ammo = ammo;
             // Writes the chosen ammo into the attack, since the skipped code no longer does so.
             SelectedAmmo(attack) = ammo;
             return true;
@@ -228,7 +229,7 @@ namespace AmmoVariants
             }
             slot.Round = this;
             if (Plugin.LogCounters.Value)
-                Plugin.Log.LogInfo($"yondu launch durability {firedAmmo.m_durability:F0}/{MaxDurability:F0}, draw {draw:F3}, speed {velocity.magnitude:F1} m/s, range {HuntSpeed:F0} m, as fired [{Shots.Describe(projectile.m_damage)}]");
+                Plugin.Log.LogInfo($"yondu launch durability {firedAmmo.m_durability:F0}/{MaxDurability:F0}, draw {draw:F3}, speed {velocity.magnitude:F1} m/s, range {SearchRadius:F0} m, as fired [{Shots.Describe(projectile.m_damage)}]");
             Whistle(0);
         }
 
@@ -433,7 +434,7 @@ namespace AmmoVariants
             // Sets the shooter as attacker, so the hit is credited to the player who fired.
             hit.SetAttacker(shooter);
             enemy.Damage(hit);
-            shooter.RaiseSkill(hit.m_skill, hit.m_skillRaiseAmount / ReservationSeconds);
+            shooter.RaiseSkill(hit.m_skill, hit.m_skillRaiseAmount / MaxStrikes);
             if (Plugin.LogCounters.Value)
                 Plugin.Log.LogInfo($"yondu {label}, target {enemy.m_name}, share {share:F4}, damage sent [{Shots.Describe(damage)}]");
         }
