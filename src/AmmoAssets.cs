@@ -382,10 +382,10 @@ namespace AmmoVariants
             waited += Time.deltaTime;
             if (waited > 2f) { enabled = false; return; }
             if (view == null || !view.IsValid()) return;
-            int code = view.GetZDO().GetInt("AmmoVariants.Sound", 0);
+            int code = view.GetZDO().GetInt(Shots.SoundKey, 0);
             if (code == 0) return;
             // Falls back to the projectile's current position when no origin was replicated.
-            if (code >= 2 && waited < 0.5f) AmmoAssets.Play(code, view.GetZDO().GetVec3("AmmoVariants.Sound.Origin", transform.position));
+            if (code >= 2 && waited < 0.5f) AmmoAssets.Play(code, view.GetZDO().GetVec3(Shots.SoundKey + ".Origin", transform.position));
             enabled = false;
         }
     }
@@ -515,16 +515,16 @@ namespace AmmoVariants
             core.a = Opacity;
             // The gradient runs from 0.6 opacity at the head, through 0.42 in the middle, to fully
             // transparent at the tail.
-            Color tip = new Color(core.r, core.g, core.b, 0f);
+            Color tail = new Color(core.r, core.g, core.b, 0f);
             Color mid = core;
             mid.a *= 0.7f;
             trail.startWidth = Mathf.Clamp(Mathf.Max(size.x, Mathf.Max(size.y, size.z)) * WidthShare, MinimumWidth, MaximumWidth);
             trail.endWidth = 0f;
             trail.startColor = core;
-            trail.endColor = tip;
-            trail.colorGradient = AmmoVisuals.Gradient(core, mid, tip);
+            trail.endColor = tail;
+            trail.colorGradient = AmmoVisuals.Gradient(core, mid, tail);
             trail.sharedMaterial = AmmoVisuals.TrailMaterial();
-            trail.minVertexDistance = 0.02f;
+            trail.minVertexDistance = AmmoVisuals.MinimumDistance;
             trail.alignment = LineAlignment.View;
             trail.shadowCastingMode = ShadowCastingMode.Off;
             trail.receiveShadows = false;
@@ -539,8 +539,8 @@ namespace AmmoVariants
             if (Plugin.LogCounters.Value && Logged.Add(ammoName ?? name))
                 Plugin.Log.LogInfo("ballista visual trail started " + (ammoName ?? name) + ", width " +
                     trail.startWidth.ToString("F3") + ", opacity " + Opacity.ToString("F2") +
-                    ", hold " + 1f.ToString("F2") + ", impact fade " +
-                    1f.ToString("F2") +
+                    ", hold " + AmmoVisuals.TrailHoldSeconds.ToString("F2") + ", impact fade " +
+                    AmmoVisuals.TrailHoldSeconds.ToString("F2") +
                     ", mechanics unchanged");
         }
 
@@ -571,8 +571,8 @@ namespace AmmoVariants
             trail.transform.position = transform.position;
             elapsed += Time.deltaTime;
             // keep the whole flight path alive until the dissolve has run
-            trail.time = elapsed + 2f + CleanupMargin;
-            if (trail.positionCount == 0 || Vector3.Distance(trail.GetPosition(trail.positionCount - 1), transform.position) >= 0.02f)
+            trail.time = elapsed + AmmoVisuals.FadeSeconds + CleanupMargin;
+            if (trail.positionCount == 0 || Vector3.Distance(trail.GetPosition(trail.positionCount - 1), transform.position) >= AmmoVisuals.MinimumDistance)
                 path.RecordPoint(transform.position);
         }
 
@@ -586,11 +586,11 @@ namespace AmmoVariants
             if (finished) return;
             finished = true;
             if (trail == null || path == null) return;
-            if (trail.positionCount == 0 || Vector3.Distance(trail.GetPosition(trail.positionCount - 1), transform.position) >= 0.02f)
+            if (trail.positionCount == 0 || Vector3.Distance(trail.GetPosition(trail.positionCount - 1), transform.position) >= AmmoVisuals.MinimumDistance)
                 path.RecordPoint(transform.position);
             trail.emitting = false;
             path.Release();
-            Destroy(trail.gameObject, 1f + CleanupMargin);
+            Destroy(trail.gameObject, AmmoVisuals.TrailHoldSeconds + CleanupMargin);
             trail = null;
         }
 
