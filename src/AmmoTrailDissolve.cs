@@ -45,7 +45,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
     private const float LightningWobble = 0.035f;
     /// <summary>
     /// Parallel lists of each recorded position and the Time.time it was added; RecordPoint thins
-    /// them so their count never exceeds 2048, the size of the scratch arrays below.
+    /// them so their count never exceeds MaximumPathPoints, the size of the scratch arrays below.
     /// </summary>
     private readonly List<Vector3> samples = [];
     private readonly List<float> times = [];
@@ -56,9 +56,9 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
     /// <summary>
     /// Scratch arrays reused by RenderGold for positions, cumulative lengths and timestamps.
     /// </summary>
-    private readonly Vector3[] buffer = new Vector3[2048];
-    private readonly float[] lengths = new float[2048];
-    private readonly float[] stamps = new float[2048];
+    private readonly Vector3[] buffer = new Vector3[AmmoVisuals.MaximumPathPoints];
+    private readonly float[] lengths = new float[AmmoVisuals.MaximumPathPoints];
+    private readonly float[] stamps = new float[AmmoVisuals.MaximumPathPoints];
     /// <summary>
     /// Alpha keys captured at Release; Dissolve scales these, so it does nothing until Release has
     /// run on a normal shot.
@@ -107,10 +107,10 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
         glow.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         glow.receiveShadows = false;
         Color glowColor = source.startColor;
-        // Set for normal shots whose brightest color channel is below 0.45 (EnergyOpacity reused
-        // as a threshold); e.g. (0.3, 0.2, 0.1) qualifies, (0.6, 0.2, 0.1) does not.
-        bool schiller = !energy && Mathf.Max(glowColor.r, Mathf.Max(glowColor.g, glowColor.b)) < EnergyOpacity;
-        if (schiller)
+        // Set for normal shots whose brightest color channel is below the palette's dark
+        // threshold of 0.45; e.g. (0.3, 0.2, 0.1) qualifies, (0.6, 0.2, 0.1) does not.
+        bool dim = !energy && Mathf.Max(glowColor.r, Mathf.Max(glowColor.g, glowColor.b)) < AmmoPalette.DarkThreshold;
+        if (dim)
         {
             glow.sharedMaterial = AmmoPalette.DarkMaterial();
             // Sorting order 1 draws the glow over the wider edge line, which keeps the default
@@ -122,8 +122,8 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
             edge.useWorldSpace = true; edge.alignment = LineAlignment.View;
             // At 1.5 times the glow width on both ends the edge shows as a rim around it;
             // RenderEdge fills its positions and colors.
-            edge.startWidth = glow.startWidth * 1.5f;
-            edge.endWidth = glow.endWidth * 1.5f;
+            edge.startWidth = glow.startWidth * AmmoPalette.EdgeWidthShare;
+            edge.endWidth = glow.endWidth * AmmoPalette.EdgeWidthShare;
             edge.sharedMaterial = AmmoPalette.DarkMaterial();
             edge.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             edge.receiveShadows = false;
@@ -203,7 +203,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
             for (int index = 0; index < count; index++) sparks[index] = Spark(points[index], index);
         }
         if (Plugin.LogCounters.Value)
-            Plugin.Log.LogInfo($"ammo path released, points {count}, length {(count > 0 ? distances[count - 1] : 0f):F1}, segment aging true, energy {energy}, fade {(Yondu ? 1.5f : energy ? 2f : 1f):F1}");
+            Plugin.Log.LogInfo($"ammo path released, points {count}, length {(count > 0 ? distances[count - 1] : 0f):F1}, segment aging true, energy {energy}, fade {(Yondu ? 1.5f : energy ? AmmoVisuals.FadeSeconds : AmmoVisuals.TrailHoldSeconds):F1}");
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
     /// </summary>
     internal void RecordPoint(Vector3 point)
     {
-        if (samples.Count >= 2048)
+        if (samples.Count >= AmmoVisuals.MaximumPathPoints)
         {
             int count = samples.Count;
             // Long flights would otherwise overflow the buffers. Thin the
@@ -247,7 +247,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
     /// 2 s; YonduAlpha holds for 2 s and fades over 1.5 s.
     /// </summary>
     internal static float EnergyAlpha(float age) =>
-        SegmentAlpha(age, 1f, 2f);
+        SegmentAlpha(age, AmmoVisuals.EnergyHoldSeconds, AmmoVisuals.FadeSeconds);
     internal static float YonduAlpha(float age) =>
         SegmentAlpha(age, 2f, 1.5f);
 
@@ -270,7 +270,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
     private void RenderGold()
     {
         if (samples.Count < 2) return;
-        float lifetime = 1f + 2f;
+        float lifetime = AmmoVisuals.EnergyHoldSeconds + AmmoVisuals.FadeSeconds;
         int first = 0;
         while (first < samples.Count - 2 && times[first + 1] <= Time.time - lifetime) first++;
         int count = samples.Count - first;
@@ -332,7 +332,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
             new GradientColorKey(AmmoPalette.EdgeColor, 0f),
             new GradientColorKey(AmmoPalette.EdgeColor, 1f)
         ], System.Array.ConvertAll(glow.colorGradient.alphaKeys,
-            key => new GradientAlphaKey(key.alpha * 0.18f, key.time)));
+            key => new GradientAlphaKey(key.alpha * AmmoPalette.EdgeOpacity, key.time)));
         edge.colorGradient = colors;
         // The count comes from glow, so callers pass either the RenderGold buffer or the Release
         // snapshot, whose size matches it.
@@ -349,7 +349,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
         if (samples.Count < 2) return;
         vertices.Clear(); colors.Clear(); coreTriangles.Clear(); sparkTriangles.Clear();
         Camera camera = Camera.main;
-        Matrix4x4 localPoint = meshTransform.worldToLocalMatrix;
+        Matrix4x4 toLocal = meshTransform.worldToLocalMatrix;
         for (int index = 0; index < samples.Count; index++)
         {
             // Direction of travel taken from the neighbouring samples, one-sided at both ends.
@@ -377,11 +377,11 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
                     ? (layer == 0 ? YonduFlight.StreakColor : YonduFlight.RibbonColor)
                     : (layer == 0
                         ? new Color(0.35f, 0.65f, 1f, EnergyOpacity)
-                        : new Color(EnergyOpacity, 0.75f, 1f, 0.75f));
+                        : new Color(0.45f, 0.75f, 1f, 0.75f));
                 color.a *= alpha;
                 for (int column = 0; column < 3; column++)
                 {
-                    Vector3 corner = localPoint.MultiplyPoint3x4(center + side * ((column - 1) * halfWidth));
+                    Vector3 corner = toLocal.MultiplyPoint3x4(center + side * ((column - 1) * halfWidth));
                     vertices.Add(corner);
                     Color cornerColor = color;
                     // Only the middle column keeps its alpha, so each ribbon fades out toward both
@@ -441,7 +441,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
         GradientAlphaKey[] fade = new GradientAlphaKey[alphas.Length];
         for (int index = 0; index < fade.Length; index++)
         {
-            float amount = Mathf.Clamp01((distance - alphas[index].time) / 1f);
+            float amount = Mathf.Clamp01(distance - alphas[index].time);
             fade[index] = new(
                 alphas[index].alpha * (1f - amount * amount * (3f - 2f * amount)),
                 alphas[index].time);
@@ -470,7 +470,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
         if (energy)
         {
             RenderEnergy();
-            float life = Yondu ? 1f + 1.5f + 1f : 2f + 1f;
+            float life = Yondu ? 2f + 1.5f : AmmoVisuals.EnergyHoldSeconds + AmmoVisuals.FadeSeconds;
             if (began >= 0f && times.Count > 0 && Time.time - times[^1] >= life)
                 Destroy(gameObject);
             return;
@@ -480,7 +480,7 @@ public sealed class AmmoTrailDissolve : MonoBehaviour
         {
             // One-second dissolve; e.g. 0.5 s in, Dissolve(0.5) has cleared the keys at time 0 and
             // is just starting on those at time 1.
-            float elapsed = (Time.time - began) / 1f;
+            float elapsed = Time.time - began;
             Dissolve(elapsed);
             if (elapsed >= 1f) Destroy(gameObject);
         }
