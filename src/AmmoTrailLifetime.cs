@@ -79,7 +79,7 @@ public sealed class AmmoTrailLifetime : MonoBehaviour
         path.Yondu = Yondu;
         path.Prepare(trail, lightning, Energy);
         if (Plugin.LogCounters.Value && Logged.Add(name))
-            Plugin.Log.LogInfo($"ammo trail started {name}, shader {trail.sharedMaterial.shader.name}, supported {trail.sharedMaterial.shader.isSupported}, segment hold {(Yondu ? 2f : 1f):F2}, segment fade {(Yondu ? 1.5f : 2f):F2}, impact fade {(Yondu ? 1.5f : Energy ? 2f : 1f):F2}, lightning {lightning != null}");
+            Plugin.Log.LogInfo($"ammo trail started {name}, shader {trail.sharedMaterial.shader.name}, supported {trail.sharedMaterial.shader.isSupported}, segment hold {(Yondu ? 2f : AmmoVisuals.TrailHoldSeconds):F2}, segment fade {(Yondu ? 1.5f : AmmoVisuals.FadeSeconds):F2}, impact fade {(Yondu ? 1.5f : Energy ? AmmoVisuals.FadeSeconds : AmmoVisuals.TrailHoldSeconds):F2}, lightning {lightning != null}");
     }
 
     private void LateUpdate()
@@ -101,14 +101,14 @@ public sealed class AmmoTrailLifetime : MonoBehaviour
         // e.g. 0.5 s into a non-Yondu flight, trail.time becomes 0.5 + 2 + 0.1 = 2.6 s.
         elapsed += Time.deltaTime;
         // Keep the source trail's points alive for the whole flight plus the fade.
-        trail.time = elapsed + (Yondu ? 1.5f : 2f) + AmmoTrailLifetime.CleanupMargin;
+        trail.time = elapsed + (Yondu ? 1.5f : AmmoVisuals.FadeSeconds) + CleanupMargin;
         // A point is recorded only after at least 0.02 of travel since the last one, so a resting
         // projectile adds none.
         if (trail.positionCount == 0 || Vector3.Distance(
-            trail.GetPosition(trail.positionCount - 1), transform.position) >= 0.02f)
+            trail.GetPosition(trail.positionCount - 1), transform.position) >= AmmoVisuals.MinimumDistance)
             RecordPoint(transform.position);
         // Report once per projectile name, shortly after launch.
-        if (elapsed >= AmmoTrailLifetime.DiagnosticDelay
+        if (elapsed >= DiagnosticDelay
             && Plugin.LogCounters.Value && Observed.Add(name))
         {
             Camera main = Camera.main;
@@ -126,8 +126,8 @@ public sealed class AmmoTrailLifetime : MonoBehaviour
     internal void Detach()
     {
         TrailRenderer detached = DetachTrail();
-        float life = Yondu ? 1f + 1.5f + 1f : Energy ? 2f + 1f : 1f;
-        if (detached != null) Destroy(detached.gameObject, life + AmmoTrailLifetime.CleanupMargin);
+        float life = Yondu ? 2f + 1.5f : Energy ? AmmoVisuals.EnergyHoldSeconds + AmmoVisuals.FadeSeconds : AmmoVisuals.TrailHoldSeconds;
+        if (detached != null) Destroy(detached.gameObject, life + CleanupMargin);
     }
 
     private void RecordPoint(Vector3 point) => path.RecordPoint(point);
@@ -145,7 +145,7 @@ public sealed class AmmoTrailLifetime : MonoBehaviour
         if (trail == null) return null;
         if (started && (trail.positionCount == 0
             || Vector3.Distance(trail.GetPosition(trail.positionCount - 1),
-                transform.position) >= 0.02f))
+                transform.position) >= AmmoVisuals.MinimumDistance))
             RecordPoint(transform.position);
         trail.emitting = false;
         trail.transform.SetParent(null, true);
