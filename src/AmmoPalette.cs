@@ -49,7 +49,7 @@ namespace AmmoVariants
         internal static Color Lifted(Color tint) =>
             Mathf.Max(tint.r, Mathf.Max(tint.g, tint.b)) >= DarkThreshold
                 ? tint
-                : Color.Lerp(tint, EdgeColor, 0.85f);
+                : Color.Lerp(tint, EdgeColor, AmmoTrailSettings.ScatterLift);
 
         internal static Material DarkMaterial()
         {
@@ -76,14 +76,14 @@ namespace AmmoVariants
                 if (colliders.Any(c => !(c is BoxCollider)))
                     continue;
                 var old = colliders.Select(c => c.transform.lossyScale).ToArray();
-                Widen(child, AmmoPalette.EdgeWidthShare);
+                Widen(child, AmmoTrailSettings.ScatterThickness);
                 for (var ci = 0; ci < colliders.Length; ci++)
                 {
-                    var volume = (BoxCollider)colliders[ci];
-                    var now = volume.transform.lossyScale;
+                    var box = (BoxCollider)colliders[ci];
+                    var now = box.transform.lossyScale;
                     var ratio = new Vector3(Ratio(old[ci].x, now.x), Ratio(old[ci].y, now.y), Ratio(old[ci].z, now.z));
-                    volume.size = Vector3.Scale(volume.size, ratio);
-                    volume.center = Vector3.Scale(volume.center, ratio);
+                    box.size = Vector3.Scale(box.size, ratio);
+                    box.center = Vector3.Scale(box.center, ratio);
                 }
             }
         }
