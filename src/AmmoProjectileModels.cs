@@ -281,7 +281,7 @@ namespace AmmoVariants {
         /// </summary>
         private void Position(Transform loaded, Transform model) {
             MeshFilter anchor = null;
-            float bestVolume = 0f;
+            float bestElongation = 0f;
             foreach (MeshFilter filter in loaded.GetComponentsInChildren<MeshFilter>(true)) {
                 // Skips the loaded object's own mesh, meshes under the new model, and filters that
                 // have no mesh.
@@ -297,7 +297,7 @@ namespace AmmoVariants {
                 // while a 0.1 cube scores 1. The 0.0001 floor keeps flat meshes from dividing by
                 // zero.
                 float elongation = longest * longest * longest / Mathf.Max(.0001f, meshSize.x * meshSize.y * meshSize.z);
-                if (elongation > bestVolume) { bestVolume = elongation; anchor = filter; }
+                if (elongation > bestElongation) { bestElongation = elongation; anchor = filter; }
             }
             // With no anchor, the model stays at the origin with no scale or rotation change.
             if (!anchor) {
@@ -324,10 +324,10 @@ namespace AmmoVariants {
             Vector3 loadedRear = loaded.InverseTransformPoint(rear);
             Vector3 loadedFront = loaded.InverseTransformPoint(front);
             Vector3 direction = (loadedFront - loadedRear).normalized;
-            Bounds model0 = AmmoModels.BoundsOf(model.gameObject);
+            Bounds modelBounds = AmmoModels.BoundsOf(model.gameObject);
             // Scales the model's z length to match the anchor. For example, an anchor 0.6 long and
             // a model 1.2 long give a scale of 0.5.
-            float scale = model0.size.z > 0f ? Vector3.Distance(loadedFront, loadedRear) / model0.size.z : 1f;
+            float scale = modelBounds.size.z > 0f ? Vector3.Distance(loadedFront, loadedRear) / modelBounds.size.z : 1f;
             // Scatter bundles are cut to half the length, then capped so the model's widest side
             // is at most 0.8 of the anchor's widest cross dimension.
             if (Items.ScatterProjectiles.Contains(prefab)) {
@@ -336,7 +336,7 @@ namespace AmmoVariants {
                 // Measures each axis other than the length axis in loaded space. For example, a
                 // width of 0.04 and a model width of 0.2 cap the scale at 0.16.
                 for (int index = 0; index < 3; index++) if (axis[index] == 0f) { Vector3 extent = Vector3.zero; extent[index] = size[index]; anchorWidth = Mathf.Max(anchorWidth, loaded.InverseTransformVector(anchor.transform.TransformVector(extent)).magnitude); }
-                float modelWidth = Mathf.Max(model0.size.x, model0.size.y);
+                float modelWidth = Mathf.Max(modelBounds.size.x, modelBounds.size.y);
                 if (anchorWidth > 0f && modelWidth > 0f) scale = Mathf.Min(scale, anchorWidth * AmmoModels.LoadedScatterWidthShare / modelWidth);
             }
             model.localScale = Vector3.one * scale;
@@ -348,9 +348,9 @@ namespace AmmoVariants {
                 // Scatter models are shorter than the anchor, so they start at the rear end
                 // instead of being centred. This works because Visual centres its copies on the
                 // model's origin.
-                model.localPosition = loadedRear + direction * (model0.size.z * scale * .5f);
+                model.localPosition = loadedRear + direction * (modelBounds.size.z * scale * .5f);
             }
-            if (Plugin.LogCounters.Value) Plugin.Log.LogInfo($"loaded ammo footprint {prefab.name}, shafts {model.childCount}, length {model0.size.z*scale:F3}, width {Mathf.Max(model0.size.x,model0.size.y)*scale:F3}");
+            if (Plugin.LogCounters.Value) Plugin.Log.LogInfo($"loaded ammo footprint {prefab.name}, shafts {model.childCount}, length {modelBounds.size.z*scale:F3}, width {Mathf.Max(modelBounds.size.x,modelBounds.size.y)*scale:F3}");
         }
     }
     [HarmonyPatch(typeof(WeaponLoadState), "Update")]
@@ -420,13 +420,13 @@ namespace AmmoVariants {
             // Sets the length multiplier: Piercing uses the config value. Scatter uses 1 for names
             // starting with Arrow and 0.42 otherwise. Explosive bolts use 1.2, and everything else
             // uses 1. For example, a scatter bolt 0.8 long is recorded as 0.336.
-            Lengths[projectile] = originalLength * (kind == "Piercing" ? Plugin.PierceBodyLength.Value : kind == "Scatter" ? (projectile.name.StartsWith("Arrow") ? ScatterArrowBodyLength : ScatterBodyLength) : kind == "Explosive" && projectile.name.StartsWith("Bolt") ? 1.2f : 1f);
+            Lengths[projectile] = originalLength * (kind == "Piercing" ? Plugin.PierceBodyLength.Value : kind == "Scatter" ? (projectile.name.StartsWith("Arrow") ? ScatterArrowBodyLength : ScatterBodyLength) : kind == "Explosive" && projectile.name.StartsWith("Bolt") ? Explosive.BoltBodyLength : 1f);
             // Explosive ammo gets a length entry but no head.
             if (kind == "Explosive") return;
             Bounds bounds = BoundsOf(projectile);
             float length = Mathf.Max(bounds.size.z, .1f);
-            GameObject tip = new GameObject("AmmoHead");
-            tip.transform.SetParent(projectile.transform, false);
+            GameObject head = new GameObject("AmmoHead");
+            head.transform.SetParent(projectile.transform, false);
             Mesh mesh = new Mesh { name = "AmmoVariants_head" };
             // Ten vertices (apex, base centre and an 8-point ring) and 48 indices, for 8 segments
             // with a side triangle and a base triangle each.
@@ -434,17 +434,17 @@ namespace AmmoVariants {
             float joint = bounds.max.z - length * HeadLengthShare;
             // With length 0.8, the apex sits 0.008 ahead of the front, the ring sits 0.064 behind
             // it, and the ring radius is 0.0112.
-            v[0] = new Vector3(bounds.center.x, bounds.center.y, bounds.max.z + length*ScatterBundleSpacing); v[1] = new Vector3(bounds.center.x, bounds.center.y, joint);
+            v[0] = new Vector3(bounds.center.x, bounds.center.y, bounds.max.z + length*.01f); v[1] = new Vector3(bounds.center.x, bounds.center.y, joint);
             for (int i = 0; i < 8; i++) { float angle = i * Mathf.PI * 2f / 8f; v[i + 2] = new Vector3(bounds.center.x + Mathf.Cos(angle) * length * HeadRadiusShare, bounds.center.y + Mathf.Sin(angle) * length * HeadRadiusShare, joint);
                 // The base triangles use the ring in reverse order to the sides, so the cap faces
                 // away from the side faces.
                 int next = (i + 1) % 8 + 2; t[i*6] = 0; t[i*6+1] = i + 2; t[i*6+2] = next; t[i*6+3] = 1; t[i*6+4] = next; t[i*6+5] = i + 2; }
             mesh.vertices = v; mesh.triangles = t; mesh.RecalculateNormals(); mesh.RecalculateBounds();
-            tip.AddComponent<MeshFilter>().sharedMesh = mesh;
+            head.AddComponent<MeshFilter>().sharedMesh = mesh;
             Color color = AmmoPalette.ColorOf(projectile);
             color.a = .9f;
             // Each projectile gets its own material in its palette colour at 0.9 alpha.
-            tip.AddComponent<MeshRenderer>().sharedMaterial = new Material(AmmoAssets.TrailShader) { color = color };
+            head.AddComponent<MeshRenderer>().sharedMaterial = new Material(AmmoAssets.TrailShader) { color = color };
         }
         internal static GameObject Visual(GameObject projectile, bool bundle, bool nocked = false) {
             GameObject root = new GameObject("AmmoVariantVisual");
@@ -452,7 +452,7 @@ namespace AmmoVariants {
             // Scale maps the bounds length onto the recorded length. For example, 0.336 / 0.8 =
             // 0.42.
             float scale = Lengths.TryGetValue(projectile, out float originalLength) && bounds.size.z > 0f ? originalLength / bounds.size.z : 1f;
-            int shafts = bundle ? AmmoModels.BundleCount : 1;
+            int shafts = bundle ? BundleCount : 1;
             float spacing = Items.ScatterProjectiles.Contains(projectile) ? ScatterBundleSpacing : BundleSpacing;
             for (int i = 0; i < shafts; i++) {
                 GameObject shaft = new GameObject("AmmoShaft");
@@ -506,7 +506,7 @@ namespace AmmoVariants {
             // Every projectile is shown as a bundle except piercing and explosive ones.
             GameObject visual = Visual(projectile, !Items.PiercingProjectiles.Contains(projectile) && !Items.ExplosiveProjectiles.Contains(projectile));
             visual.name = "AmmoBundle"; visual.transform.SetParent(item.transform, false); visual.transform.localRotation = Quaternion.identity;
-            if (Plugin.LogCounters.Value) Plugin.Log.LogInfo("variant drop model " + item.name + ", shafts " + visual.transform.childCount + ", bounds " + AmmoModels.BoundsOf(visual).size.ToString("F3"));
+            if (Plugin.LogCounters.Value) Plugin.Log.LogInfo("variant drop model " + item.name + ", shafts " + visual.transform.childCount + ", bounds " + BoundsOf(visual).size.ToString("F3"));
         }
     }
 }
