@@ -20,9 +20,9 @@ internal static class AmmoVisuals
   private const float LightningLength = 0.65f;
   private const float LightningPerMetre = 2f;
   private const int MaximumParticles = 96;
-  private static readonly HarmonyLib.AccessTools.FieldRef<MeleeWeaponTrail, Material>
+  private static readonly AccessTools.FieldRef<MeleeWeaponTrail, Material>
     WeaponMaterial =
-      HarmonyLib.AccessTools.FieldRefAccess<MeleeWeaponTrail, Material>("_material");
+      AccessTools.FieldRefAccess<MeleeWeaponTrail, Material>("_material");
   // Shared trail material, copied from the Krom sword's weapon trail.
   private static Material material;
 
@@ -64,10 +64,10 @@ internal static class AmmoVisuals
       emission.enabled = false;
       particleSystem.GetComponent<ParticleSystemRenderer>().enabled = false;
     }
-    foreach (var swordTrail in projectile.GetComponentsInChildren<TrailRenderer>(true))
+    foreach (var trail in projectile.GetComponentsInChildren<TrailRenderer>(true))
     {
-      swordTrail.emitting = false;
-      swordTrail.enabled = false;
+      trail.emitting = false;
+      trail.enabled = false;
     }
   }
 
