@@ -29,7 +29,7 @@ namespace AmmoVariants.Tests
             File.WriteAllText(ConfigFile, "## Settings file was created by plugin AmmoVariants v0.1.0\n\n[Scatter]\nBowDamageShare = 0.15\n\n[Recipes]\nScatterYield = 20\n");
             World.Build();
             // The loader lists the other mods before it starts this one.
-            Chainloader.PluginInfos["com.example.bowsecondarymultishot"] = new PluginInfo { Instance = new GameObject("bsm").AddComponent<BowSecondaryMultishot.BowSecondaryMultishotPlugin>() };
+            Chainloader.PluginInfos[Shots.BsmGuid] = new PluginInfo { Instance = new GameObject("bsm").AddComponent<BowSecondaryMultishot.BowSecondaryMultishotPlugin>() };
             Chainloader.PluginInfos[AmmoCompatibility.BetterArcheryGuid] = new PluginInfo { Instance = new GameObject("ba").AddComponent<BetterArchery.BetterArcheryPlugin>() };
             new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             PrefabManager.InvokeVanillaPrefabsAvailable();
